@@ -11,14 +11,14 @@ public static class OnlineOnlyPolicyText
     public static string DisplayName(this OnlineOnlyPolicy policy) => policy switch
     {
         OnlineOnlyPolicy.Download => Strings.OnlineOnly_Download,
-        OnlineOnlyPolicy.Skip => Strings.OnlineOnly_Skip,
+        OnlineOnlyPolicy.WarnAndSkip => Strings.OnlineOnly_Skip,
         _ => Strings.OnlineOnly_Skip,
     };
 
     public static string Summary(this OnlineOnlyPolicy policy) => policy switch
     {
         OnlineOnlyPolicy.Download => Strings.OnlineOnly_DownloadSummary,
-        OnlineOnlyPolicy.Skip => Strings.OnlineOnly_SkipSummary,
+        OnlineOnlyPolicy.WarnAndSkip => Strings.OnlineOnly_SkipSummary,
         _ => Strings.OnlineOnly_SkipSummary,
     };
 }

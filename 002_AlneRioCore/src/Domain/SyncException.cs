@@ -4,6 +4,11 @@ namespace AlneRio.Core.Domain;
 
 public sealed class SyncException : Exception
 {
+    public SyncException(SyncError error) : base(error.Message)
+    {
+        Error = error;
+    }
+
     public SyncError Error { get; }
 }
 
@@ -58,5 +63,10 @@ public abstract record DurabilityError
 
 public sealed class DurabilityException : Exception
 {
+    public DurabilityException(DurabilityError error) : base(error.Message)
+    {
+        Error = error;
+    }
+
     public DurabilityError Error { get; }
 }

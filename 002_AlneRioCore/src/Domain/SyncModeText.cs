@@ -23,13 +23,13 @@ public static class SyncModeText
 
     public static string DisplayName(this VerificationMode mode) => mode switch
     {
-        VerificationMode.Verify => Strings.Verification_Verify,
+        VerificationMode.VerifyCopiedFiles => Strings.Verification_Verify,
         _ => Strings.Verification_None,
     };
 
     public static string Summary(this VerificationMode mode) => mode switch
     {
-        VerificationMode.Verify => Strings.Verification_VerifySummary,
+        VerificationMode.VerifyCopiedFiles => Strings.Verification_VerifySummary,
         _ => Strings.Verification_NoneSummary,
     };
 

@@ -17,7 +17,7 @@ public interface IFileSystem
     string? SymlinkTarget(string path);
     CloudFolderInfo CloudFolder(string path);
     void CreateDirectory(string path);
-    void CreateSymlink(string path, string target, bool isDirectory);
+    void CreateSymlink(string path, string target, bool isDirectory = false);
     void RemoveItem(string path);
     void AtomicallyReplace(string finalPath, string stagedPath, bool requireAbsent, bool writeThrough = false);
     void MoveItem(string source, string destination);
@@ -35,7 +35,7 @@ public interface IFileSystem
 
 public sealed record CopyFileOptions
 {
-    public MetadataPolicy MetadataPolicy { get; init; } = MetadataPolicy.StatAndAcl;
+    public MetadataPolicy MetadataPolicy { get; init; } = MetadataPolicy.Extended;
     public bool Unbuffered { get; init; }
 }
 

@@ -14,11 +14,19 @@ internal static unsafe partial class Posix
 
     public static readonly int O_CREAT = IsLinux ? 0x40 : 0x200;
     public static readonly int O_EXCL = IsLinux ? 0x80 : 0x800;
-    public static readonly int O_NOFOLLOW = IsLinux ? 0x20000 : 0x100;
-    public static readonly int O_DIRECTORY = IsLinux ? 0x10000 : 0x100000;
+    // Linux on ARM numbers these two flags differently from x86.
+    private static readonly bool IsArm = RuntimeInformation.ProcessArchitecture is Architecture.Arm64 or Architecture.Arm;
+    public static readonly int O_NOFOLLOW = IsLinux ? (IsArm ? 0x8000 : 0x20000) : 0x100;
+    public static readonly int O_DIRECTORY = IsLinux ? (IsArm ? 0x4000 : 0x10000) : 0x100000;
     public static readonly int O_CLOEXEC = IsLinux ? 0x80000 : 0x1000000;
     public static readonly int O_DSYNC = IsLinux ? 0x1000 : 0x400000;
     public static readonly int O_NONBLOCK = IsLinux ? 0x800 : 0x4;
+
+    public const int EIO = FileSystemError.EIO, ENOENT = FileSystemError.ENOENT, ENXIO = FileSystemError.ENXIO,
+        EBADF = FileSystemError.EBADF, EACCES = FileSystemError.EACCES, EEXIST = FileSystemError.EEXIST,
+        EXDEV = FileSystemError.EXDEV, ENOTDIR = FileSystemError.ENOTDIR, EISDIR = FileSystemError.EISDIR,
+        EINVAL = FileSystemError.EINVAL, ENOSYS = FileSystemError.ENOSYS, ELOOP = FileSystemError.ELOOP,
+        EOPNOTSUPP = FileSystemError.EOPNOTSUPP;
 
     public const int O_RDONLY = 0;
     public const int O_WRONLY = 1;

@@ -22,7 +22,7 @@ public sealed class RealFileSystem : IFileSystem {
 	// ———— enumeration ————
 
 	public FileSystemEntry? Entry(string path, RelativePath relativePath) {
-		if(!Posix.TryStat(path, followSymlinks: false, out var stat, out var error))
+		if(!Posix.TryStat(path, followLinks: false, out var stat, out var error))
 			return IsNotFound(error) ? null : throw FileSystemError.Create(error, "statx", path);
 		return MakeEntry(in stat, relativePath, Path.GetFileName(PathRules.Normalize(path)), path, false);
 	}
@@ -45,7 +45,7 @@ public sealed class RealFileSystem : IFileSystem {
 					entries.Add(UnusableName(relativePath, name));
 					continue;
 				}
-				if(!Posix.TryStat(directoryFd, name, followSymlinks: false, out var stat, out var statError2)) {
+				if(!Posix.TryStat(directoryFd, name, followLinks: false, out var stat, out var statError2)) {
 					if(statError2 != Posix.ENOENT)
 						throw FileSystemError.Create(statError2, "statx", Path.Join(directoryPath, name));
 					continue; // raced away
@@ -82,7 +82,7 @@ public sealed class RealFileSystem : IFileSystem {
 	public bool IsWritable(string path) => Posix.CanAccess(path, IsDirectory(path) ? Posix.W_OK | Posix.X_OK : Posix.W_OK);
 	public string CanonicalPath(string path) => Posix.RealPath(path, out int error) ?? throw FileSystemError.Create(error, "realpath", path);
 	public ItemIdentity? Identity(string path) {
-		if(!Posix.TryStat(path, followSymlinks: true, out var stat, out _))
+		if(!Posix.TryStat(path, followLinks: true, out var stat, out _))
 			return null;
 		return new() { FinalPath = Posix.RealPath(path, out _) ?? path,
 			Id = (stat.Device, stat.Inode) };

@@ -408,7 +408,7 @@ public sealed class RunLogStore : IRunLog
             {
                 var info = new FileInfo(path);
                 SyncRunOutcome? outcome = ReadOutcome(path);
-                bool complete = outcome is SyncRunOutcome.Succeeded or SyncRunOutcome.SucceededWithSkippedItems;
+                bool complete = outcome is SyncRunOutcome.Success or SyncRunOutcome.CompletedWithWarnings;
                 return (Path: path, info.LastWriteTimeUtc, Size: info.Length + SummarySize(path), Complete: complete);
             })
             .OrderByDescending(entry => entry.LastWriteTimeUtc)

@@ -197,7 +197,16 @@ public sealed class SafetyGate
         Severe
     }
 
-    public sealed record Concern(string Id, Severity Severity, string Title, string Detail);
+    public sealed record Concern
+    {
+        public Concern(string id, Severity severity, string title, string detail) =>
+            (Id, Severity, Title, Detail) = (id, severity, title, detail);
+
+        public string Id { get; }
+        public Severity Severity { get; }
+        public string Title { get; }
+        public string Detail { get; }
+    }
 
     public sealed record Decision(List<SyncError> Blockers, List<Concern> Concerns)
     {

@@ -378,7 +378,7 @@ public sealed class SyncPlanner(FileComparator comparator)
             {
                 summary.OnlineOnlyFilesUnchanged++;
             }
-            else if (onlineOnlyPolicy == OnlineOnlyPolicy.Skip)
+            else if (onlineOnlyPolicy == OnlineOnlyPolicy.WarnAndSkip)
             {
                 summary.FilesSkippedOnlineOnly++;
                 summary.BytesSkippedOnlineOnly += entry.Size;

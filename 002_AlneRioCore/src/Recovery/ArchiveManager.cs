@@ -390,7 +390,7 @@ public sealed class ArchiveManager
                 try { current = _fileSystem.Entry(childPath, RelativePath.Root); }
                 catch (Exception error) when (IsFileSystemFailure(error)) { report.Fail(string.Format(Strings.Archive_FailedUnreadable, childName)); continue; }
                 if (current is null) continue;          // already gone
-                var target = current.Kind is EntryKind.Symlink or EntryKind.Unsupported || current.IsDataless ? directory : childPath;
+                var target = current.Kind is EntryKind.SymbolicLink or EntryKind.Unsupported || current.IsDataless ? directory : childPath;
                 if (!ResolvesInside(target, root)) { report.Refuse(string.Format(Strings.Archive_RefusedResolvesOutside, childName)); continue; }
                 if (_faults.EffectFor(FaultStage.DuringArchiveDeletion, childPath) is FaultEffect.SystemError fault)
                 {

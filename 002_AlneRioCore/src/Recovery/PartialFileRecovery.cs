@@ -37,7 +37,7 @@ public sealed class PartialFileRecovery
     /// </param>
     public IReadOnlyList<PartialFileRecord> Discover(
         string destinationRoot,
-        string? activeRunTag,
+        string? activeRunTag = null,
         CancellationToken cancellationToken = default)
     {
         DateTimeOffset now = DateTimeOffset.UtcNow;
@@ -188,7 +188,7 @@ public sealed class PartialFileRecovery
             string? refusal = Refusal(record, destinationRoot, canonicalRoot, activeRunTag);
             if (refusal is not null)
             {
-                report.Add(new PartialCleanupReport.Entry(record.RelativePath, record.SizeBytes, removed: false, refusal));
+                report.Add(new PartialCleanupReport.Entry(record.RelativePath, record.SizeBytes, Removed: false, refusal));
                 continue;
             }
 
@@ -200,14 +200,14 @@ public sealed class PartialFileRecovery
                 if (_fileSystem.Exists(fullPath))
                 {
                     report.Add(new PartialCleanupReport.Entry(
-                        record.RelativePath, record.SizeBytes, removed: false, Strings.Recovery_ReasonStillPresent));
+                        record.RelativePath, record.SizeBytes, Removed: false, Strings.Recovery_ReasonStillPresent));
                 }
                 else
                 {
                     report.Add(new PartialCleanupReport.Entry(
                         record.RelativePath,
                         record.SizeBytes,
-                        removed: true,
+                        Removed: true,
                         string.Format(Strings.Recovery_ReasonRemoved, PartialFileClassificationText.DisplayName(record.Classification))));
                 }
             }
@@ -216,7 +216,7 @@ public sealed class PartialFileRecovery
                 report.Add(new PartialCleanupReport.Entry(
                     record.RelativePath,
                     record.SizeBytes,
-                    removed: false,
+                    Removed: false,
                     string.Format(Strings.Recovery_ReasonRemovalFailed, SystemDetail(error))));
             }
         }

@@ -128,4 +128,41 @@ public sealed partial class StagingArea
 
         return removedCount;
     }
+
+    /// <summary>Removes every run's staging directory; done before a run stages anything.</summary>
+    public int Sweep() => Sweep(activeRunTag: "");
+
+    /// <summary>
+    /// Removes a run's staging directory and everything in it, without following links. Best effort: what cannot be
+    /// removed stays for the next sweep. Returns how many items were removed.
+    /// </summary>
+    public int RemoveRunDirectory(string runDirPath)
+    {
+        int removed = 0;
+        try
+        {
+            foreach (FileSystemEntry entry in _fileSystem.Children(runDirPath, RelativePath.Root))
+            {
+                string path = Path.Join(runDirPath, entry.RelativePath.LastComponent);
+                if (entry.Kind == EntryKind.Directory)
+                {
+                    removed += RemoveRunDirectory(path);
+                }
+                else
+                {
+                    _fileSystem.RemoveItem(path);
+                    removed++;
+                }
+            }
+
+            _fileSystem.RemoveItem(runDirPath);
+            removed++;
+        }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException)
+        {
+            // Left for the next sweep.
+        }
+
+        return removed;
+    }
 }

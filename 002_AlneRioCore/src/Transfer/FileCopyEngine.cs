@@ -259,8 +259,8 @@ public sealed class FileCopyEngine(
 				var directoryFlush = _flusher.FlushDirectory(parent, durabilityMode);
 				flushSeconds += directoryFlush.Seconds;
 				outcome2 = directoryFlush.Unsupported || allocationKnowledgeMissing
-					? DurabilityOutcome.DurableDegraded
-					: DurabilityOutcome.Durable;
+					? DurabilityOutcome.DurableFullFlushUnsupported
+					: DurabilityOutcome.DurablyCommitted;
 			}
 			catch (DurabilityException error)
 			{

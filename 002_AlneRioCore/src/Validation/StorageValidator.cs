@@ -291,7 +291,7 @@ public sealed class StorageValidator
             var flush = DurabilityText.RequestsFlush(mode);
             var writeId = Guid.NewGuid();
             var options = new CopyFileOptions { MetadataPolicy = workload == ValidationWorkload.ExtendedAttributes
-                ? MetadataPolicy.PreserveFileTimes : MetadataPolicy.Ignore,
+                ? MetadataPolicy.Extended : MetadataPolicy.Basic,
                 Unbuffered = DurabilityText.WritesThrough(mode) };
             long bytes = 0;
             var operations = 0;
@@ -450,7 +450,7 @@ public sealed class StorageValidator
             foreach (var child in children)
             {
                 var name = child.RelativePath.LastComponent;
-                if (child.Kind == EntryKind.Folder)
+                if (child.Kind == EntryKind.Directory)
                 {
                     pending.Push(Path.Join(current, name));
                 }
