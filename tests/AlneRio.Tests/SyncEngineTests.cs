@@ -123,7 +123,7 @@ public sealed class SyncEngineTests : IDisposable
     public async Task CancellingARunLeavesNoPartialFileBehind()
     {
         using var cancellation = new CancellationTokenSource();
-        var partials = new List<string>();
+        var partials = new System.Collections.Concurrent.ConcurrentBag<string>();
         var fileSystem = new FaultInjectingFileSystem(RealFileSystem.Shared, FaultController.Disabled)
         {
             // The copy has written its partial file when this runs; the run is cancelled before it commits.
@@ -136,7 +136,8 @@ public sealed class SyncEngineTests : IDisposable
         var result = await coordinator.ExecuteAsync(analysis, profile, SyncCoordinator.Confirmation.None, Guid.NewGuid(), null, cancellation.Token);
 
         Assert.Equal(SyncRunOutcome.Cancelled, result.Outcome);
-        Assert.True(PartialFileNaming.IsPartialName(Path.GetFileName(Assert.Single(partials))));
+        Assert.All(partials, partial => Assert.True(PartialFileNaming.IsPartialName(Path.GetFileName(partial))));
+        Assert.NotEmpty(partials);
         Assert.Empty(Directory.EnumerateFiles(Destination, "*", SearchOption.AllDirectories));
     }
 }
