@@ -48,7 +48,7 @@ public sealed class RunLogStore : IRunLog
 
     /// <summary><c>%LOCALAPPDATA%\AlneRio\Logs</c>.</summary>
     public static string DefaultFolderPath =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create),
                      "AlneRio", "Logs");
 
     public string FolderPath { get; }

@@ -54,7 +54,7 @@ public sealed class JsonProfileStore(string? filePath = null) : IProfileStore
 
     /// <summary>The shared per-user file: <c>%APPDATA%\AlneRio\profiles.json</c>.</summary>
     public static string DefaultFilePath => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "AlneRio", "profiles.json");
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "AlneRio", "profiles.json");
 
     /// <summary>Where this store reads and writes.</summary>
     public string FilePath { get; } = filePath ?? DefaultFilePath;

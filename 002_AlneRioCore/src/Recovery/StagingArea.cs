@@ -21,7 +21,7 @@ public sealed partial class StagingArea
 
     /// <summary>The per-user default root, under the local application data folder.</summary>
     public static string DefaultRoot =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "AlneRio", "Staging");
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "AlneRio", "Staging");
 
     /// <summary>
     /// Whether the staging root lives on the volume identified by <paramref name="destinationVolumeKey"/>. False when
