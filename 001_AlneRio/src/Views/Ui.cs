@@ -567,9 +567,9 @@ internal static class Ui
     {
         var (glyph, brushKey, filled) = outcome switch
         {
-            Core.Domain.SyncRunOutcome.Succeeded => ("\uF299", "SystemFillColorSuccessBrush", true),
-            Core.Domain.SyncRunOutcome.SucceededWithIssues => ("\uF882", "SystemFillColorCautionBrush", true),
-            Core.Domain.SyncRunOutcome.Stopped => ("\uF743", "TextFillColorSecondaryBrush", true),
+            Core.Domain.SyncRunOutcome.Success => ("\uF299", "SystemFillColorSuccessBrush", true),
+            Core.Domain.SyncRunOutcome.CompletedWithWarnings => ("\uF882", "SystemFillColorCautionBrush", true),
+            Core.Domain.SyncRunOutcome.Cancelled => ("\uF743", "TextFillColorSecondaryBrush", true),
             Core.Domain.SyncRunOutcome.Failed => ("\uF3F1", "SystemFillColorCriticalBrush", true),
             _ => (GlyphCircle, "TextFillColorTertiaryBrush", false),
         };
@@ -625,7 +625,7 @@ internal static class Ui
     public static Border ModeBadge(Core.Domain.SyncMode mode)
     {
         var stack = new StackPanel { Orientation = Orientation.Horizontal };
-        stack.Children.Add(Icon(mode == Core.Domain.SyncMode.Normal ? GlyphAdd : GlyphSync, 12));
+        stack.Children.Add(Icon(mode == Core.Domain.SyncMode.Update ? GlyphAdd : GlyphSync, 12));
         stack.Children.Add(new TextBlock
         {
             Text = Core.Domain.SyncModeText.DisplayName(mode),
@@ -640,9 +640,9 @@ internal static class Ui
             VerticalAlignment = VerticalAlignment.Center,
         };
         Foundation.Palette.Brush(badge, Border.BackgroundProperty,
-            mode == Core.Domain.SyncMode.Normal ? "SystemFillColorAttentionBackgroundBrush" : "SystemFillColorCautionBackgroundBrush");
+            mode == Core.Domain.SyncMode.Update ? "SystemFillColorAttentionBackgroundBrush" : "SystemFillColorCautionBackgroundBrush");
         // Normal mode also gets a hairline border.
-        if (mode == Core.Domain.SyncMode.Normal)
+        if (mode == Core.Domain.SyncMode.Update)
         {
             badge.BorderThickness = new Thickness(1);
             Foundation.Palette.Brush(badge, Border.BorderBrushProperty, "CardStrokeColorDefaultBrush");
