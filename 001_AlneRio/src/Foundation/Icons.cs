@@ -1,3 +1,4 @@
+// Placeholder font: the Fluent System Icons fonts the glyphs come from are not available; see the summary below.
 using Avalonia.Media;
 
 namespace AlneRio.Foundation;
