@@ -83,9 +83,11 @@ public sealed class SyncEngineTests : IDisposable
         File.WriteAllText(Path.Join(Source, "a.txt"), "alpha, changed");
         File.WriteAllText(Path.Join(Source, "new.txt"), "new");
         File.Delete(Path.Join(Source, "sub", "b.txt"));
+        File.Delete(Path.Join(Source, ".hidden"));
         var profile = Profile(SyncMode.Mirror);
         var coordinator = new SyncCoordinator(stagingRoot: "");
         var analysis = await coordinator.AnalyzeAsync(profile, null, _ => { }, CancellationToken.None);
+        File.Delete(Path.Join(Destination, ".hidden")); // gone before the run archives it: skipped, not a failure
 
         var refused = await Assert.ThrowsAsync<SyncException>(() => coordinator.ExecuteAsync(
             analysis, profile, SyncCoordinator.Confirmation.None, Guid.NewGuid(), null, CancellationToken.None));
@@ -96,7 +98,8 @@ public sealed class SyncEngineTests : IDisposable
             analysis.Decision.Concerns.Select(concern => concern.Id).ToHashSet(), SafetyGate.TypedConfirmationPhrase);
         var result = await coordinator.ExecuteAsync(analysis, profile, confirmation, Guid.NewGuid(), null, CancellationToken.None);
 
-        Assert.Equal((1, 1, 1), (result.FilesUpdated, result.FilesCopied, result.ItemsArchived));
+        Assert.Equal((1, 1, 1, 1), (result.FilesUpdated, result.FilesCopied, result.ItemsArchived, result.FilesSkipped));
+        Assert.Equal(SyncRunOutcome.CompletedWithWarnings, result.Outcome);
         Assert.Equal("alpha, changed", File.ReadAllText(Path.Join(Destination, "a.txt")));
         Assert.False(File.Exists(Path.Join(Destination, "sub", "b.txt")));
         var archived = Path.Join(analysis.Plan.ArchiveRoot!, "sub", "b.txt");
@@ -105,6 +108,24 @@ public sealed class SyncEngineTests : IDisposable
 
         var again = await coordinator.AnalyzeAsync(profile, null, _ => { }, CancellationToken.None);
         Assert.False(again.Plan.Summary.HasWork);
+    }
+
+    [Fact]
+    public async Task AVolumeSwappedAfterAnalysisStopsTheRunBeforeItWrites()
+    {
+        static SyncCoordinator On(FaultController faults) => new(new FaultInjectingFileSystem(RealFileSystem.Shared, faults)
+        {
+            VolumeInfoOverride = (_, info) => info with { Identity = info.Identity with { VolumeUuid = info.Identity.VolumeUuid ?? "1234-ABCD" } },
+        }, stagingRoot: "");
+        var profile = Profile(SyncMode.Update);
+        var analysis = await On(FaultController.Disabled).AnalyzeAsync(profile, null, _ => { }, CancellationToken.None);
+
+        var result = await On(new FaultController(new ProgrammedFault(FaultStage.DuringVolumeIdentityRecheck, new FaultEffect.SucceedWithoutActing())))
+            .ExecuteAsync(analysis, profile, SyncCoordinator.Confirmation.None, Guid.NewGuid(), null, CancellationToken.None);
+
+        Assert.Equal(SyncRunOutcome.Failed, result.Outcome);
+        Assert.Equal("volume_identity_mismatch", Assert.Single(result.Errors).Code);
+        Assert.Empty(Directory.EnumerateFileSystemEntries(Destination));
     }
 
     [Fact]

@@ -44,6 +44,7 @@ public sealed class SyncExecutor(
             {
                 break;
             }
+            RecheckVolumes(plan, sourceVolume, destinationVolume, run);
 
             if (stage.Count > 0)
             {
@@ -55,7 +56,7 @@ public sealed class SyncExecutor(
                 });
             }
 
-            var options = new ParallelOptions { MaxDegreeOfParallelism = stage.Count > 0 && stage[0].Type.TransfersData() ? scheduler.ParallelCopies : 1 };
+            var options = new ParallelOptions { MaxDegreeOfParallelism = stage.Any(action => action.Type.TransfersData()) ? scheduler.ParallelCopies : 1 };
             await Parallel.ForEachAsync(stage, options, (action, _) =>
             {
                 if (!Stopping())
@@ -176,6 +177,11 @@ public sealed class SyncExecutor(
                     break;
 
                 case SyncActionType.ArchiveDestinationItem:
+                    if (!fileSystem.Exists(destination))
+                    {
+                        run.RecordSkipped(action, Strings.Archive_ItemGone);
+                        break;
+                    }
                     Archive(action, destination, plan.ArchiveRoot!);
                     run.RecordSuccess(action, action.DestinationEntry?.Size ?? 0, clock.Now - started, false, []);
                     progress.ItemArchived(key);
@@ -208,17 +214,34 @@ public sealed class SyncExecutor(
     }
 
     /// <summary>
+    /// Re-reads each root's volume before a stage (REQ-SBX-015): another volume in its place, or one that can no
+    /// longer be read, is fatal to the run; one that cannot be verified goes on, as at validation.
+    /// </summary>
+    private void RecheckVolumes(SyncPlan plan, VolumeIdentity sourceVolume, VolumeIdentity destinationVolume, RunAccumulator run)
+    {
+        foreach (var (role, root, expected) in new[] { (EndpointRole.Source, plan.SourceRoot, sourceVolume), (EndpointRole.Destination, plan.DestinationRoot, destinationVolume) })
+        {
+            try
+            {
+                if (expected.Compare(fileSystem.VolumeInfo(root).Identity) is VolumeIdentity.MatchResult.Mismatch mismatch)
+                {
+                    run.SetFatal(new SyncError.VolumeIdentityMismatch(role, mismatch.Reason));
+                }
+            }
+            catch (Exception error) when (error is IOException or UnauthorizedAccessException)
+            {
+                run.SetFatal(new SyncError.VolumeDisappeared(role));
+            }
+        }
+    }
+
+    /// <summary>
     /// Moves a destination item to the same relative place under the archive root. A folder whose contents were
     /// archived first already has its counterpart there, and is removed once it is empty.
     /// </summary>
     private void Archive(SyncAction action, string destination, string archiveRoot)
     {
         var target = action.RelativePath.ToFullPath(archiveRoot);
-        if (!fileSystem.Exists(destination))
-        {
-            throw new SyncError.SourceChangedSinceAnalysis(action.RelativePath, Strings.Copy_SourceGone).ToException();
-        }
-
         var missing = new Stack<string>();
         for (var parent = Path.GetDirectoryName(target); parent is not null && !fileSystem.IsRealDirectory(parent); parent = Path.GetDirectoryName(parent))
         {
