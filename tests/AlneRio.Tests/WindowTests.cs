@@ -1,10 +1,13 @@
 using AlneRio.Core.Domain;
 using AlneRio.Core.Logging;
 using AlneRio.Core.Persistence;
+using AlneRio.Core.Planning;
+using AlneRio.Resources;
 using AlneRio.Shell;
 using AlneRio.Tests;
 using AlneRio.Views;
 using Avalonia;
+using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
@@ -24,11 +27,12 @@ public sealed class WindowTests : IDisposable
 
     public void Dispose() => Directory.Delete(_root, recursive: true);
 
-    private MainWindow Window(params string[] names)
+    private MainWindow Window(SyncMode mode, params string[] names)
     {
         var profiles = names.Select(name => new SyncProfile
         {
             Name = name,
+            Mode = mode,
             SourcePath = Directory.CreateDirectory(Path.Join(_root, name)).FullName,
             DestinationPath = Directory.CreateDirectory(Path.Join(_root, name + "-backup")).FullName,
         }).ToList();
@@ -44,10 +48,27 @@ public sealed class WindowTests : IDisposable
     private static IEnumerable<string?> Texts(Window window) =>
         window.GetVisualDescendants().OfType<TextBlock>().Select(text => text.Text);
 
+    private static async Task Until(Func<bool> done)
+    {
+        for (var waited = 0; waited < 200 && !done(); waited++)
+        {
+            await Task.Delay(50);
+            Dispatcher.UIThread.RunJobs();
+        }
+    }
+
+    /// <summary>The newest callout's phrase box is typed into and its confirm button clicked.</summary>
+    private static void Confirm(Window window, string phrase)
+    {
+        window.GetVisualDescendants().OfType<TextBox>().First().Text = phrase;
+        window.GetVisualDescendants().OfType<Button>().First(button => AutomationProperties.GetName(button) == Strings.Window_Confirm)
+            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+    }
+
     [AvaloniaFact]
     public void TheWindowListsEachProfile()
     {
-        var window = Window("Photos", "Notes");
+        var window = Window(SyncMode.Update, "Photos", "Notes");
 
         Assert.Contains("Photos", Texts(window));
         Assert.Contains("Notes", Texts(window));
@@ -56,17 +77,40 @@ public sealed class WindowTests : IDisposable
     [AvaloniaFact]
     public async Task SyncRunsTheProfileAndShowsTheHeadline()
     {
-        var window = Window("Photos");
+        var window = Window(SyncMode.Update, "Photos");
         var sync = window.GetVisualDescendants().OfType<Button>().Single();
 
         sync.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        for (var waited = 0; waited < 200 && !Texts(window).Contains("Copied 1 file (5 bytes)."); waited++)
-        {
-            await Task.Delay(50);
-            Dispatcher.UIThread.RunJobs();
-        }
+        await Until(() => Texts(window).Contains("Copied 1 file (5 bytes)."));
 
         Assert.Contains("Copied 1 file (5 bytes).", Texts(window));
         Assert.True(File.Exists(Path.Join(_root, "Photos-backup", "a.txt")));
+    }
+
+    [AvaloniaFact]
+    public async Task AHeldBackMirrorRunsOnceItsConcernsAreConfirmedWithThePhrase()
+    {
+        var window = Window(SyncMode.Mirror, "Notes");
+        var destination = Path.Join(_root, "Notes-backup");
+        File.WriteAllText(Path.Join(destination, "old.txt"), "old");
+        TextBox[] PhraseBoxes() => [.. window.GetVisualDescendants().OfType<TextBox>()];
+
+        window.GetVisualDescendants().OfType<Button>().Single().RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await Until(() => PhraseBoxes().Length == 1);
+        Confirm(window, "archive it");
+        await Until(() => PhraseBoxes().Length == 2);
+
+        Assert.Equal(2, PhraseBoxes().Length);
+        Assert.True(File.Exists(Path.Join(destination, "old.txt")));
+
+        Confirm(window, SafetyGate.TypedConfirmationPhrase);
+        await Until(() => !File.Exists(Path.Join(destination, "old.txt")));
+
+        var archived = Assert.Single(Directory.GetFiles(Path.Join(destination, ".AlneRio-Archive"), "old.txt", SearchOption.AllDirectories));
+        Assert.Equal("old", File.ReadAllText(archived));
+        Assert.Equal("alpha", File.ReadAllText(Path.Join(destination, "a.txt")));
+        await Until(() => Texts(window).Any(text => text?.StartsWith("Completed with") == true));
+        Assert.Contains(Texts(window), text => text?.StartsWith("Completed with") == true);
+        Assert.NotNull(Assert.Single(new JsonProfileStore(Path.Join(_root, "profiles.json")).LoadAll()).LastRunId);
     }
 }

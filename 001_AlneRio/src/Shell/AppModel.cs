@@ -2,13 +2,14 @@ using AlneRio.Core;
 using AlneRio.Core.Domain;
 using AlneRio.Core.Logging;
 using AlneRio.Core.Persistence;
+using AlneRio.Core.Planning;
 using AlneRio.Resources;
 
 namespace AlneRio.Shell;
 
 /// <summary>
 /// The program's profiles and its one way to run a profile, shared by the window and the unattended run.
-/// Nothing confirms a plan here: a plan the safety gate holds back ends as <see cref="ScheduledRunOutcome.Blocked"/>.
+/// A plan the safety gate holds back ends as <see cref="ScheduledRunOutcome.Blocked"/> unless the window's confirmation satisfies it.
 /// </summary>
 /// <param name="post">Runs an action on the caller's loop; errors reach <see cref="ErrorRaised"/> through it.</param>
 /// <param name="embedded">True inside the desktop window, false for the unattended run.</param>
@@ -46,9 +47,11 @@ public sealed class AppModel(Action<Action> post, bool embedded, JsonProfileStor
     }
 
     /// <summary>Analyzes the profile off the loop, runs the plan unless the safety gate holds it back, and saves the profile's last run.</summary>
-    public Task<ScheduledRunOutcome> RunAsync(SyncProfile profile) => Running = RunCoreAsync(profile);
+    /// <param name="confirmation">What the user confirmed in the window; the unattended run confirms nothing.</param>
+    public Task<ScheduledRunOutcome> RunAsync(SyncProfile profile, SyncCoordinator.Confirmation? confirmation = null) =>
+        Running = RunCoreAsync(profile, confirmation ?? SyncCoordinator.Confirmation.None);
 
-    private async Task<ScheduledRunOutcome> RunCoreAsync(SyncProfile profile)
+    private async Task<ScheduledRunOutcome> RunCoreAsync(SyncProfile profile, SyncCoordinator.Confirmation confirmation)
     {
         SyncRunResult result;
         DateTimeOffset analyzedAt;
@@ -57,12 +60,12 @@ public sealed class AppModel(Action<Action> post, bool embedded, JsonProfileStor
             var analysis = await Task.Run(() => _coordinator.AnalyzeAsync(profile, null, _ => { }, CancellationToken.None));
             analyzedAt = DateTimeOffset.Now;
             var decision = analysis.Decision;
-            if (decision.Blockers.Count > 0 || decision.Concerns.Count > 0)
+            if (decision.Blockers.Count > 0 || decision.RequiresConfirmation && !confirmation.IsSatisfying(decision))
             {
                 return new ScheduledRunOutcome.Blocked(
-                    [.. decision.Blockers.Select(b => b.Message), .. decision.Concerns.Select(c => $"{c.Title}: {c.Detail}")]);
+                    [.. decision.Blockers.Select(b => b.Message), .. decision.Concerns.Select(c => $"{c.Title}: {c.Detail}")], decision);
             }
-            result = await _coordinator.ExecuteAsync(analysis, profile, SyncCoordinator.Confirmation.None, Guid.NewGuid(), null, CancellationToken.None);
+            result = await _coordinator.ExecuteAsync(analysis, profile, confirmation, Guid.NewGuid(), null, CancellationToken.None);
         }
         catch (SyncException e)
         {
@@ -96,8 +99,8 @@ public sealed class AppModel(Action<Action> post, bool embedded, JsonProfileStor
             public override string ToString() => string.Format(Strings.Run_Finished, Headline);
         }
 
-        /// <summary>The safety gate's blockers and concerns, none of which anybody confirmed.</summary>
-        public sealed record Blocked(IReadOnlyList<string> Reasons) : ScheduledRunOutcome
+        /// <summary>The safety gate's blockers and concerns, which no confirmation satisfied.</summary>
+        public sealed record Blocked(IReadOnlyList<string> Reasons, SafetyGate.Decision Decision) : ScheduledRunOutcome
         {
             public override string ToString() => string.Format(Strings.Run_Blocked, string.Join(" ", Reasons));
         }

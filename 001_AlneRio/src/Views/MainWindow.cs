@@ -1,5 +1,7 @@
+using AlneRio.Core;
 using AlneRio.Core.Domain;
 using AlneRio.Core.Persistence;
+using AlneRio.Core.Planning;
 using AlneRio.Resources;
 using AlneRio.Shell;
 using Avalonia.Controls;
@@ -9,7 +11,8 @@ namespace AlneRio.Views;
 
 /// <summary>
 /// The main window: the saved profiles, each with a Sync button that runs it through the model as the
-/// unattended run does; the model's errors and each run's outcome show as callouts above them.
+/// unattended run does; the model's errors and each run's outcome show as callouts above them. A run held back by
+/// the safety gate's concerns alone can be confirmed in its callout.
 /// </summary>
 public sealed class MainWindow : Window
 {
@@ -68,10 +71,10 @@ public sealed class MainWindow : Window
         return Ui.WideRow(row);
     }
 
-    private async Task SyncAsync(SyncProfile profile, Button sync)
+    private async Task SyncAsync(SyncProfile profile, Button sync, SyncCoordinator.Confirmation? confirmation = null)
     {
         sync.IsEnabled = false;
-        var outcome = await _model.RunAsync(profile);
+        var outcome = await _model.RunAsync(profile, confirmation);
         Show(outcome switch
         {
             AppModel.ScheduledRunOutcome.Finished finished => Ui.Callout(finished.Outcome switch
@@ -80,11 +83,27 @@ public sealed class MainWindow : Window
                 SyncRunOutcome.CompletedWithWarnings => Ui.CalloutStyle.Warning,
                 _ => Ui.CalloutStyle.Danger,
             }, profile.Name, finished.Headline),
-            AppModel.ScheduledRunOutcome.Blocked blocked => Ui.Callout(
-                Ui.CalloutStyle.Warning, string.Format(Strings.Window_Blocked, profile.Name), [.. blocked.Reasons]),
+            AppModel.ScheduledRunOutcome.Blocked blocked => Held(profile, blocked),
             AppModel.ScheduledRunOutcome.Failed failed => Ui.Callout(Ui.CalloutStyle.Danger, profile.Name, failed.Message),
             _ => throw new InvalidOperationException(),
         });
         ShowProfiles();
+    }
+
+    /// <summary>
+    /// The gate's reasons; when concerns alone hold the run back, a box for the typed phrase where the decision asks
+    /// for it and a button that runs the profile again with the concerns shown here acknowledged.
+    /// </summary>
+    private Control Held(SyncProfile profile, AppModel.ScheduledRunOutcome.Blocked blocked)
+    {
+        var callout = Ui.Callout(Ui.CalloutStyle.Warning, string.Format(Strings.Window_Blocked, profile.Name), [.. blocked.Reasons]);
+        if (blocked.Decision.IsBlocked)
+            return callout;
+        var concerns = blocked.Decision.Concerns.Select(concern => concern.Id).ToHashSet();
+        var phrase = new TextBox { Width = 240, Watermark = string.Format(Strings.Window_TypePhrase, SafetyGate.TypedConfirmationPhrase) };
+        Button? confirm = null;
+        confirm = Ui.Button(Strings.Window_Confirm, async () => await SyncAsync(profile, confirm!, new(concerns, phrase.Text)), Ui.GlyphArchive);
+        var row = Ui.Buttons(blocked.Decision.RequiresTypedConfirmation ? [phrase, confirm] : [confirm]);
+        return new StackPanel { Spacing = 8, Children = { callout, row } };
     }
 }
