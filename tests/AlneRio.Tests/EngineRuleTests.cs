@@ -1,5 +1,6 @@
 using AlneRio.Core.Analysis;
 using AlneRio.Core.Domain;
+using AlneRio.Core.Metrics;
 
 namespace AlneRio.Tests;
 
@@ -112,6 +113,26 @@ public sealed class EngineRuleTests
         Assert.False(comparator.SourceIsUnchangedSinceAnalysis(Entry("f"), Entry("f", size: 9)));
         Assert.False(comparator.SourceIsUnchangedSinceAnalysis(Entry("f"), Entry("f", time: new FileTimestamp(Noon.Ticks + 1))));
         Assert.False(comparator.SourceIsUnchangedSinceAnalysis(Entry("f"), Entry("f", fileId: 8)));
+    }
+
+    [Fact]
+    public void RatesStayTrueWhenAFileFailsOrFilesFinishSlowly()
+    {
+        var clock = new TestClock();
+        var progress = new ProgressAggregator(clock);
+        progress.Begin(200, 2, SyncPhase.Copying);
+        progress.FileStarted("a", 100, "");
+        clock.Advance(1);
+        progress.BytesCopied("a", 100);
+        clock.Advance(1);
+        progress.FileFinished("a", succeeded: false);
+        Assert.Equal(0, progress.CurrentSnapshot().InstantaneousBytesPerSecond);
+
+        var eta = new ETACalculator();
+        var state = new ETACalculator.State();
+        eta.Ingest(state, 0, 1, 1, 1);
+        eta.Ingest(state, 0, 0, 1, 2);
+        Assert.Equal(0.85, state.SmoothedFilesPerSecond, 6);
     }
 
     public static TheoryData<SyncError, string> Errors => new()

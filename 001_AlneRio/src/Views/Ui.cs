@@ -108,6 +108,10 @@ internal static class Ui
             NavFill(x => x.OfType<ListBoxItem>().Class("nav").Class(":selected"), selected),
             NavFill(x => x.OfType<ListBoxItem>().Class("nav").Class(":selected").Class(":pointerover"), selected),
             NavFill(x => x.OfType<ListBoxItem>().Class("nav").Class(":selected").Class(":pressed"), selected),
+            new Style(x => x.OfType<ListBoxItem>().Class("nav").Descendant().OfType<Border>().Class("pill"))
+            {
+                Setters = { new Setter(Visual.IsVisibleProperty, false) },
+            },
             new Style(x => x.OfType<ListBoxItem>().Class("nav").Class(":selected").Descendant().OfType<Border>().Class("pill"))
             {
                 Setters = { new Setter(Visual.IsVisibleProperty, true) },
@@ -142,7 +146,6 @@ internal static class Ui
             Width = 3,
             Height = 16,
             CornerRadius = new CornerRadius(2),
-            IsVisible = false,
             VerticalAlignment = VerticalAlignment.Center,
             Margin = new Thickness(-8, 0, 5, 0),
         };

@@ -46,6 +46,7 @@ public readonly struct RelativePath : IEquatable<RelativePath>, IComparable<Rela
         component.Length > 0
         && component is not "." and not ".."
         && component.IndexOf('/') < 0
+        && component.IndexOf(Path.DirectorySeparatorChar) < 0
         && component.IndexOf('\0') < 0;
 
     public bool IsRoot => Value.Length == 0;

@@ -22,6 +22,9 @@ public static class SyncRunOutcomeText
         SyncRunOutcome.Success => Strings.Outcome_Success,
         SyncRunOutcome.CompletedWithWarnings => Strings.Outcome_Warnings,
         SyncRunOutcome.Cancelled => Strings.Outcome_Cancelled,
+        SyncRunOutcome.Partial => Strings.Outcome_Partial,
+        SyncRunOutcome.NoChanges => Strings.Outcome_NoChanges,
+        SyncRunOutcome.InProgress => Strings.Outcome_InProgress,
         _ => Strings.Outcome_Failed,
     };
 

@@ -163,12 +163,17 @@ public sealed class RealFileSystem : IFileSystem {
 			throw FileSystemError.Create(error, operation, path);
 	}
 
-	// moves the staged file into place with a single rename
+	// moves the staged file into place with a single rename; writeThrough then flushes the folder that holds it
 	public void AtomicallyReplace(string finalPath, string stagedPath, bool requireAbsent, bool writeThrough = false) {
 		if(WithWritableParents(new[] { stagedPath, finalPath }, out int error,
 				(out int e) => requireAbsent ? RenameNoReplace(stagedPath, finalPath, out e)
-					: Posix.Rename(stagedPath, finalPath, false, out e)))
-			return;
+					: Posix.Rename(stagedPath, finalPath, false, out e))) {
+			if(!writeThrough) return;
+			using var folder = Posix.Open(Path.GetDirectoryName(finalPath) ?? ".", Posix.O_RDONLY | Posix.O_DIRECTORY, out error);
+			// a folder the filesystem cannot flush is left as the caller's flusher reports it
+			if(!folder.IsInvalid && (Posix.FSync(folder, out error) || error is Posix.EINVAL or Posix.ENOSYS or Posix.EOPNOTSUPP)) return;
+			throw FileSystemError.Create(error, "fsync", finalPath);
+		}
 		throw FileSystemError.Create(error, "rename", finalPath);
 	}
 	public void MoveItem(string source, string destination) {
@@ -290,7 +295,7 @@ public sealed class RealFileSystem : IFileSystem {
 				if(copiedBytes > 0) {
 					offset += copiedBytes;
 					progress(offset);
-				} else if(copiedBytes == 0) break; // unexpected early EOF
+				} else if(copiedBytes == 0) kernelCopy = false; // early EOF, or a filesystem that only claims support: read/write decides
 				else if((kernelError is Posix.EXDEV or Posix.ENOSYS or Posix.EOPNOTSUPP or Posix.EINVAL or Posix.EBADF)) {
 					kernelCopy = false;
 					continue;

@@ -39,7 +39,8 @@ public sealed record ETACalculator
         }
         state.SetElapsed(totalElapsedSeconds);
         state.RecordByteRate(bytesInInterval / intervalSeconds, SmoothingFactor);
-        if (filesCompletedInInterval > 0)
+        // Once files have begun to finish, an interval in which none did counts too.
+        if (filesCompletedInInterval > 0 || state.FileRateSampleCount > 0)
         {
             state.RecordFileRate(filesCompletedInInterval / intervalSeconds, SmoothingFactor);
         }

@@ -218,6 +218,7 @@ public sealed class ProgressAggregator
 				else if (file.Transferred > 0)
 				{
 					_bytesTransferred = Math.Max(0, _bytesTransferred - file.Transferred);
+					_bytesAtLastSample -= file.Transferred; // the next sample's delta stays the bytes moved since the last one
 				}
 			}
 
