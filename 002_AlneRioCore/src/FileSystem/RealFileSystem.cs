@@ -168,11 +168,8 @@ public sealed class RealFileSystem : IFileSystem {
 		if(WithWritableParents(new[] { stagedPath, finalPath }, out int error,
 				(out int e) => requireAbsent ? RenameNoReplace(stagedPath, finalPath, out e)
 					: Posix.Rename(stagedPath, finalPath, false, out e))) {
-			if(!writeThrough) return;
-			using var folder = Posix.Open(Path.GetDirectoryName(finalPath) ?? ".", Posix.O_RDONLY | Posix.O_DIRECTORY, out error);
-			// a folder the filesystem cannot flush is left as the caller's flusher reports it
-			if(!folder.IsInvalid && (Posix.FSync(folder, out error) || error is Posix.EINVAL or Posix.ENOSYS or Posix.EOPNOTSUPP)) return;
-			throw FileSystemError.Create(error, "fsync", finalPath);
+			if(writeThrough) new PosixFileFlusher().FlushDirectory(Path.GetDirectoryName(finalPath) ?? ".", DurabilityMode.Maximum);
+			return;
 		}
 		throw FileSystemError.Create(error, "rename", finalPath);
 	}
