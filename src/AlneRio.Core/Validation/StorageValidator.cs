@@ -173,7 +173,7 @@ public sealed class StorageValidator
     {
         if (_fileSystem.Exists(path))
         {
-            throw FileSystemError.Create(17, "CreateDirectory", path);
+            throw FileSystemError.Create(FileSystemError.EEXIST, "CreateDirectory", path);
         }
         _fileSystem.CreateDirectory(path);
         items.Add(path);
