@@ -10,7 +10,7 @@ namespace AlneRio.Core.Validation;
 /// whose durability mode requests a flush are recorded.</remarks>
 public sealed class LatencySamplingFlusher(IFileFlusher wrapped, IMonotonicClock? clock = null) : IFileFlusher
 {
-    private IFileFlusher fw = wrapped;
+    private IFileFlusher _wrapped = wrapped;
     private readonly IMonotonicClock _clock = clock ?? SystemMonotonicClock.Shared;
     private readonly object _lock = new();
     private readonly List<double> _samples = [];
@@ -24,17 +24,17 @@ public sealed class LatencySamplingFlusher(IFileFlusher wrapped, IMonotonicClock
     public FlushResult FlushFile(string path, DurabilityMode mode, long expectedSize)
     {
         double t0 = _clock.Now;
-        FlushResult r = fw.FlushFile(path, mode, expectedSize);
+        FlushResult result = _wrapped.FlushFile(path, mode, expectedSize);
         Record(_clock.Now - t0, mode);
-        return r;
+        return result;
     }
 
     public FlushResult FlushDirectory(string path, DurabilityMode mode)
     {
         double t0 = _clock.Now;
-        FlushResult r = fw.FlushDirectory(path, mode);
+        FlushResult result = _wrapped.FlushDirectory(path, mode);
         Record(_clock.Now - t0, mode);
-        return r;
+        return result;
     }
 
     private void Record(double seconds, DurabilityMode mode)
