@@ -29,12 +29,12 @@ internal static class GeneratedTestData
     /// <summary>Write <paramref name="bytes"/> of block data to <paramref name="path"/>.</summary>
     public static void WriteFile(string path, long bytes)
     {
-        using var f = new FileStream(path, FileMode.CreateNew, FileAccess.Write, FileShare.None, 0);
+        using var stream = new FileStream(path, FileMode.CreateNew, FileAccess.Write, FileShare.None, 0);
         long remaining = bytes;
         while (remaining > 0)
         {
             int chunk = (int)Math.Min(remaining, Block.Length);
-            f.Write(Block, 0, chunk);
+            stream.Write(Block, 0, chunk);
             remaining -= chunk;
         }
     }
@@ -44,13 +44,13 @@ internal static class GeneratedTestData
     /// the logical size ended up allocated.</summary>
     public static bool WriteSparseFile(string path, long logicalBytes, int dataBytes)
     {
-        using (var f = new FileStream(path, FileMode.CreateNew, FileAccess.Write, FileShare.None, 0))
+        using (var stream = new FileStream(path, FileMode.CreateNew, FileAccess.Write, FileShare.None, 0))
         {
-            f.Write(Block, 0, dataBytes);
-            f.SetLength(logicalBytes);
-            f.Seek(logicalBytes - dataBytes, SeekOrigin.Begin);
-            f.Write(Block, 0, dataBytes);
-            f.Flush(true);
+            stream.Write(Block, 0, dataBytes);
+            stream.SetLength(logicalBytes);
+            stream.Seek(logicalBytes - dataBytes, SeekOrigin.Begin);
+            stream.Write(Block, 0, dataBytes);
+            stream.Flush(true);
         }
         long? allocated = AllocatedSize(path);
         return allocated != null && allocated.Value < logicalBytes / 2;
