@@ -214,7 +214,7 @@ public sealed class SyncCoordinator
             archiveRoot = Path.Join(endpoints.CanonicalDestinationPath, ArchiveDirectoryName, profile.Id.ToString("D").ToUpperInvariant(), DateTime.Now.ToString(ArchiveTimestampFormat, CultureInfo.InvariantCulture));
         }
 
-        SyncPlanner planner = new(new FileComparator(endpoints.SourceVolume.Identity, endpoints.DestinationVolume.Identity, SourceOrDestinationIsSyncedMounted: sourceCloud is not null || destinationCloud is not null));
+        SyncPlanner planner = new(new FileComparator(endpoints.SourceVolume.Identity, endpoints.DestinationVolume.Identity, InvolvesCloudFolder: sourceCloud is not null || destinationCloud is not null));
         SyncPlanner.Input plannerInput = new()
         {
             ProfileId = profile.Id,
@@ -356,7 +356,7 @@ public sealed class SyncCoordinator
         SyncExecutor executor = new(_fileSystem,
             copier,
             TransferScheduler.For(plan),
-            new FileComparator(outcome.SourceVolume, outcome.DestinationVolume, SourceOrDestinationIsSyncedMounted: plan.InvolvesCloudFolder),
+            new FileComparator(outcome.SourceVolume, outcome.DestinationVolume, InvolvesCloudFolder: plan.InvolvesCloudFolder),
             progressAggregator,
             _clock,
             _runLog,

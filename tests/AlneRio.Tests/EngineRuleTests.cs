@@ -72,7 +72,7 @@ public sealed class EngineRuleTests
     private static FileComparator Comparator(bool precise, bool cloud = false)
     {
         var volume = new VolumeIdentity { SupportsHighPrecisionTimestamps = precise };
-        return new FileComparator(volume, volume, SourceOrDestinationIsSyncedMounted: cloud);
+        return new FileComparator(volume, volume, InvolvesCloudFolder: cloud);
     }
 
     [Theory]

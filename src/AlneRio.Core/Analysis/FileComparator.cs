@@ -9,13 +9,13 @@ namespace AlneRio.Core.Analysis;
 public sealed record FileComparator(
     VolumeIdentity SourceVolume,
     VolumeIdentity DestinationVolume,
-    bool SourceOrDestinationIsSyncedMounted)
+    bool InvolvesCloudFolder)
 {
     /// <summary>How far apart two times may be and still count as equal on coarse or cloud storage: FAT's two seconds.</summary>
     public static readonly long CoarseToleranceTicks = 2 * FileTimestamp.TicksPerSecond;
 
     private long ToleranceTicks =>
-        SourceOrDestinationIsSyncedMounted
+        InvolvesCloudFolder
         || !SourceVolume.SupportsHighPrecisionTimestamps
         || !DestinationVolume.SupportsHighPrecisionTimestamps
             ? CoarseToleranceTicks
