@@ -159,15 +159,15 @@ public sealed class SyncPlanner(FileComparator comparator)
             switch (entry.Kind)
             {
                 case EntryKind.Directory:
-                    PlanDirectory(entry, destinationEntry, key, ref blockedFolders, ref directoryActions, archiveActions, informationalActions, warnings, summary, input.Mode);
+                    PlanDirectory(entry, destinationEntry, key, blockedFolders, directoryActions, archiveActions, informationalActions, warnings, summary, input.Mode);
                     break;
 
                 case EntryKind.SymbolicLink:
-                    PlanSymlink(entry, destinationEntry, ref fileActions, informationalActions, summary);
+                    PlanSymlink(entry, destinationEntry, fileActions, informationalActions, summary);
                     break;
 
                 case EntryKind.RegularFile:
-                    PlanFile(entry, destinationEntry, input.OnlineOnlyPolicy, ref fileActions, informationalActions, warnings, summary);
+                    PlanFile(entry, destinationEntry, input.OnlineOnlyPolicy, fileActions, informationalActions, warnings, summary);
                     break;
 
                 default:
@@ -270,7 +270,7 @@ public sealed class SyncPlanner(FileComparator comparator)
         return false;
     }
 
-    private void PlanDirectory(FileSystemEntry entry, FileSystemEntry? destinationEntry, string key, ref HashSet<string> blockedFolders, ref List<SyncAction> directoryActions, List<SyncAction> archiveActions, List<SyncAction> informationalActions, List<SyncWarning> warnings, SyncPlanSummary summary, SyncMode mode)
+    private void PlanDirectory(FileSystemEntry entry, FileSystemEntry? destinationEntry, string key, HashSet<string> blockedFolders, List<SyncAction> directoryActions, List<SyncAction> archiveActions, List<SyncAction> informationalActions, List<SyncWarning> warnings, SyncPlanSummary summary, SyncMode mode)
     {
         if (destinationEntry is null)
         {
@@ -336,7 +336,7 @@ public sealed class SyncPlanner(FileComparator comparator)
         });
     }
 
-    private void PlanSymlink(FileSystemEntry entry, FileSystemEntry? destinationEntry, ref List<SyncAction> fileActions, List<SyncAction> informationalActions, SyncPlanSummary summary)
+    private void PlanSymlink(FileSystemEntry entry, FileSystemEntry? destinationEntry, List<SyncAction> fileActions, List<SyncAction> informationalActions, SyncPlanSummary summary)
     {
         if (destinationEntry is null)
         {
@@ -370,7 +370,7 @@ public sealed class SyncPlanner(FileComparator comparator)
         }
     }
 
-    private void PlanFile(FileSystemEntry entry, FileSystemEntry? destinationEntry, OnlineOnlyPolicy onlineOnlyPolicy, ref List<SyncAction> fileActions, List<SyncAction> informationalActions, List<SyncWarning> warnings, SyncPlanSummary summary)
+    private void PlanFile(FileSystemEntry entry, FileSystemEntry? destinationEntry, OnlineOnlyPolicy onlineOnlyPolicy, List<SyncAction> fileActions, List<SyncAction> informationalActions, List<SyncWarning> warnings, SyncPlanSummary summary)
     {
         if (entry.IsDataless)
         {
