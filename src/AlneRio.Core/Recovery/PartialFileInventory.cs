@@ -3,10 +3,10 @@ using AlneRio.Core.Resources;
 
 namespace AlneRio.Core.Recovery;
 
-/// <summary>Danger classification, hardening 3.7: a partial file is not automatically trash.</summary>
+/// <summary>Danger classification: a partial file is not automatically trash.</summary>
 public enum PartialFileClassification
 {
-    /// <summary>Recently modified and still claimed by this app — a transfer may be running (rec. 7.7).</summary>
+    /// <summary>Recently modified and still claimed by this app — a transfer may be running.</summary>
     Active,
     /// <summary>Recent but not claimed by a tracked claim.</summary>
     RecentOrphan,
@@ -14,7 +14,7 @@ public enum PartialFileClassification
     OldOrphan,
     /// <summary>Marker present but the name or embedded UUID does not parse.</summary>
     InvalidOrAmbiguous,
-    /// <summary>No parseable marker: it may be a legitimate user file or another tool's work (§3.7 #4).</summary>
+    /// <summary>No parseable marker: it may be a legitimate user file or another tool's work.</summary>
     PossibleUserFile,
     /// <summary>Content cannot be read to verify it.</summary>
     Inaccessible
@@ -44,7 +44,7 @@ public static class PartialFileClassificationText
         _ => Strings.Partial_PossibleUserFileAction,
     };
 
-    /// <summary>Only old orphans are ever offered by the bulk cleanup (hardening 3.7 #1).</summary>
+    /// <summary>Only old orphans are ever offered by the bulk cleanup.</summary>
     public static bool IsEligibleForBulkCleanup(this PartialFileClassification classification)
         => classification is PartialFileClassification.OldOrphan;
 
@@ -68,21 +68,21 @@ public sealed record PartialFileRecord(
     ulong DeviceId,
     ulong FileId)
 {
-    /// <summary>Immutable key: the full destination-relative path (hardening #2).</summary>
+    /// <summary>Immutable key: the full destination-relative path.</summary>
     public RelativePath Id => RelativePath;
 
     /// <summary>Age in seconds since the partial was last modified, for the recovery screen.</summary>
     public double AgeSeconds => (DateTimeOffset.Now - ModifiedAt).TotalSeconds;
 }
 
-/// <summary>Partial-file naming, hardened by §3.7: <c>.{intended-name}.alnerio-partial-{run-tag}-{uuid}</c>.</summary>
+/// <summary>Partial-file naming: <c>.{intended-name}.alnerio-partial-{run-tag}-{uuid}</c>.</summary>
 public static class PartialFileNaming
 {
     /// <summary>The current marker. Legacy markers are still parsed so partial files left by an
     /// older build of the suite are recognised rather than reported as user files.</summary>
     public const string Marker = ".alnerio-partial-";
 
-    /// <summary>Earlier markers, kept so files left by an older build stay recoverable (§3.7 #4).</summary>
+    /// <summary>Earlier markers, kept so files left by an older build stay recoverable.</summary>
     public static IReadOnlyList<string> LegacyMarkers { get; } = ["." + "spikesync-partial-"];
 
     private static readonly string[] AllMarkers = [Marker, .. LegacyMarkers];
@@ -93,11 +93,11 @@ public static class PartialFileNaming
     private const int TaggedSuffixLength = RunTagLength + 1 + UuidLength;
 
     /// <summary>The 8-hex run tag for a run id: the id's UUID with its hyphens removed, first 8
-    /// characters (hardening §3.7).</summary>
+    /// characters.</summary>
     public static string RunTag(Guid runId) => runId.ToString("N")[..RunTagLength];
 
     /// <summary>The partial name for <paramref name="destinationName"/>, truncated so the whole result
-    /// stays within <see cref="MaxNameLength"/> — host limits apply to the complete name (§3.2).
+    /// stays within <see cref="MaxNameLength"/> — host limits apply to the complete name.
     /// <paramref name="runId"/> is the owning run; null gives the bare-UUID form.</summary>
     public static string MakeName(string destinationName, Guid? runId)
     {
@@ -166,11 +166,11 @@ public static class PartialFileNaming
 
     private static bool IsHex(string text) => text.Length > 0 && text.All(char.IsAsciiHexDigit);
 
-    /// <summary>The intended name and run tag recoverable from a partial's name (hardening §3.7).</summary>
+    /// <summary>The intended name and run tag recoverable from a partial's name.</summary>
     public sealed record ParsedName(string IntendedName, string? RunTag);
 }
 
-/// <summary>One cleanup run's accounting, with its human-readable log (§7.5, §8.4).</summary>
+/// <summary>One cleanup run's accounting, with its human-readable log.</summary>
 public sealed class PartialCleanupReport
 {
     private readonly List<Entry> _entries = [];

@@ -9,7 +9,7 @@ using AlneRio.Core.Resources;
 namespace AlneRio.Core.Transfer;
 
 /// <summary>
-/// Carries out an analyzed plan (spec §22, §24): folders, copies and links through the <see cref="FileCopyEngine"/>,
+/// Carries out an analyzed plan: folders, copies and links through the <see cref="FileCopyEngine"/>,
 /// archive moves into the plan's archive root, in the <see cref="TransferScheduler"/>'s order. Progress goes to the
 /// <see cref="ProgressAggregator"/>, the tallies to a <see cref="RunAccumulator"/>, and the finished run to the run log.
 /// One item's failure is recorded and the run goes on; a failure fatal to the run, or cancellation, stops it.
@@ -214,7 +214,7 @@ public sealed class SyncExecutor(
     }
 
     /// <summary>
-    /// Re-reads each root's volume before a stage (REQ-SBX-015): another volume in its place, or one that can no
+    /// Re-reads each root's volume before a stage: another volume in its place, or one that can no
     /// longer be read, is fatal to the run; one that cannot be verified goes on, as at validation.
     /// </summary>
     private void RecheckVolumes(SyncPlan plan, VolumeIdentity sourceVolume, VolumeIdentity destinationVolume, RunAccumulator run)
