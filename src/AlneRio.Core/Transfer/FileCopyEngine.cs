@@ -93,7 +93,7 @@ public sealed class FileCopyEngine(
 		string parent = Path.GetDirectoryName(destinationPath) ?? destinationPath;
 		if (!_fileSystem.IsRealDirectory(parent))
 		{
-			throw new SyncError.CopyFailed(relativePath, 20, Strings.Copy_NotRealFolder).ToException();
+			throw new SyncError.CopyFailed(relativePath, FileSystemError.ENOTDIR, Strings.Copy_NotRealFolder).ToException();
 		}
 		string temporary = StagingPath(destinationPath);
 
@@ -291,7 +291,7 @@ public sealed class FileCopyEngine(
 		string parent = Path.GetDirectoryName(destinationPath) ?? destinationPath;
 		if (!_fileSystem.IsRealDirectory(parent))
 		{
-			throw new SyncError.CopyFailed(relativePath, 20, Strings.Copy_NotRealFolder).ToException();
+			throw new SyncError.CopyFailed(relativePath, FileSystemError.ENOTDIR, Strings.Copy_NotRealFolder).ToException();
 		}
 		string temporary = StagingPath(destinationPath);
 		try
@@ -371,7 +371,7 @@ public sealed class FileCopyEngine(
 	internal static string SystemDetail(Exception error)
 	{
 		int code = FileSystemError.ErrnoOf(error);
-		bool anonymous = code == 0 || code == 125;
+		bool anonymous = code == 0 || code == FileSystemError.ECANCELED;
 		return (anonymous ? error.Message : SyncError.SystemMessage(code)).Trim();
 	}
 
