@@ -250,7 +250,7 @@ public sealed class FileCopyEngine(
 			).ToException();
 		}
 
-		DurabilityOutcome outcome2 = DurabilityOutcome.FastNoFlush;
+		DurabilityOutcome durabilityOutcome = DurabilityOutcome.FastNoFlush;
 		DurabilityError? warning = null;
 		if (durabilityMode.RequestsFlush())
 		{
@@ -258,23 +258,23 @@ public sealed class FileCopyEngine(
 			{
 				var directoryFlush = _flusher.FlushDirectory(parent, durabilityMode);
 				flushSeconds += directoryFlush.Seconds;
-				outcome2 = directoryFlush.Unsupported || allocationKnowledgeMissing
+				durabilityOutcome = directoryFlush.Unsupported || allocationKnowledgeMissing
 					? DurabilityOutcome.DurableFullFlushUnsupported
 					: DurabilityOutcome.DurablyCommitted;
 			}
 			catch (DurabilityException error)
 			{
 				warning = error.Error;
-				outcome2 = DurabilityOutcome.UncertainDirectoryNotFlushed;
+				durabilityOutcome = DurabilityOutcome.UncertainDirectoryNotFlushed;
 			}
 			catch (Exception error) when (error is IOException or UnauthorizedAccessException)
 			{
 				warning = new DurabilityError.ParentDirectoryFlushFailed(parent, FileSystemError.ErrnoOf(error));
-				outcome2 = DurabilityOutcome.UncertainDirectoryNotFlushed;
+				durabilityOutcome = DurabilityOutcome.UncertainDirectoryNotFlushed;
 			}
 		}
 
-		return new FileResult(outcome.BytesWritten, metadataProblems, verified, outcome.UsedClone, outcome2, warning, flushSeconds);
+		return new FileResult(outcome.BytesWritten, metadataProblems, verified, outcome.UsedClone, durabilityOutcome, warning, flushSeconds);
 	}
 
 	/// Re-creates a symbolic link without resolving it, so the link itself reaches the target volume rather than a copy
