@@ -216,11 +216,11 @@ public sealed class ArchiveManager
         }
 
         string canonicalDestination;
-        VolumeInfo expectedReadVolume;
+        VolumeInfo destinationVolume;
         try
         {
             canonicalDestination = _fileSystem.CanonicalPath(destinationRoot);
-            expectedReadVolume = _fileSystem.VolumeInfo(canonicalDestination);
+            destinationVolume = _fileSystem.VolumeInfo(canonicalDestination);
         }
         catch (Exception error) when (IsFileSystemFailure(error))
         {
@@ -230,7 +230,7 @@ public sealed class ArchiveManager
 
         // Same drive, not "present" — the point is to not touch the folder on
         // whichever card now answers to the drive's name.
-        switch (expectedVolume.Compare(expectedReadVolume.Identity))
+        switch (expectedVolume.Compare(destinationVolume.Identity))
         {
             case VolumeIdentity.MatchResult.Mismatch mismatch:
                 report.Fail(string.Format(Strings.Archive_FailedMismatch, mismatch.Reason));
@@ -263,7 +263,7 @@ public sealed class ArchiveManager
             {
                 if (!roots.TryGetValue(archiveName, out var opened))
                 {
-                    opened = OpenArchiveRoot(archiveName, canonicalDestination, expectedReadVolume, report);
+                    opened = OpenArchiveRoot(archiveName, canonicalDestination, destinationVolume, report);
                     roots[archiveName] = opened;
                 }
                 if (opened is null) continue;
