@@ -28,7 +28,7 @@ public sealed class FileCopyEngine(
 	private readonly Guid? _runId = runId;
 	private readonly string? _stagingDirectory = stagingDirectory;
 
-	public const string TemporaryMarker = ".alnerio-partial-";
+	public const string TemporaryMarker = PartialFileNaming.Marker;
 
 	public DurabilityMode DurabilityMode { get; } = durabilityMode;
 	public VerificationMode VerificationMode { get; } = verificationMode;
