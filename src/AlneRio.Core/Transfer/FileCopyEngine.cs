@@ -28,7 +28,7 @@ public sealed class FileCopyEngine(
 	private readonly Guid? _runId = runId;
 	private readonly string? _stagingDirectory = stagingDirectory;
 
-	public const string TemporaryMarker = ".alnerio-partial-";
+	public const string TemporaryMarker = PartialFileNaming.Marker;
 
 	public DurabilityMode DurabilityMode { get; } = durabilityMode;
 	public VerificationMode VerificationMode { get; } = verificationMode;
@@ -93,7 +93,7 @@ public sealed class FileCopyEngine(
 		string parent = Path.GetDirectoryName(destinationPath) ?? destinationPath;
 		if (!_fileSystem.IsRealDirectory(parent))
 		{
-			throw new SyncError.CopyFailed(relativePath, 20, Strings.Copy_NotRealFolder).ToException();
+			throw new SyncError.CopyFailed(relativePath, FileSystemError.ENOTDIR, Strings.Copy_NotRealFolder).ToException();
 		}
 		string temporary = StagingPath(destinationPath);
 
@@ -250,7 +250,7 @@ public sealed class FileCopyEngine(
 			).ToException();
 		}
 
-		DurabilityOutcome outcome2 = DurabilityOutcome.FastNoFlush;
+		DurabilityOutcome durabilityOutcome = DurabilityOutcome.FastNoFlush;
 		DurabilityError? warning = null;
 		if (durabilityMode.RequestsFlush())
 		{
@@ -258,23 +258,23 @@ public sealed class FileCopyEngine(
 			{
 				var directoryFlush = _flusher.FlushDirectory(parent, durabilityMode);
 				flushSeconds += directoryFlush.Seconds;
-				outcome2 = directoryFlush.Unsupported || allocationKnowledgeMissing
+				durabilityOutcome = directoryFlush.Unsupported || allocationKnowledgeMissing
 					? DurabilityOutcome.DurableFullFlushUnsupported
 					: DurabilityOutcome.DurablyCommitted;
 			}
 			catch (DurabilityException error)
 			{
 				warning = error.Error;
-				outcome2 = DurabilityOutcome.UncertainDirectoryNotFlushed;
+				durabilityOutcome = DurabilityOutcome.UncertainDirectoryNotFlushed;
 			}
 			catch (Exception error) when (error is IOException or UnauthorizedAccessException)
 			{
 				warning = new DurabilityError.ParentDirectoryFlushFailed(parent, FileSystemError.ErrnoOf(error));
-				outcome2 = DurabilityOutcome.UncertainDirectoryNotFlushed;
+				durabilityOutcome = DurabilityOutcome.UncertainDirectoryNotFlushed;
 			}
 		}
 
-		return new FileResult(outcome.BytesWritten, metadataProblems, verified, outcome.UsedClone, outcome2, warning, flushSeconds);
+		return new FileResult(outcome.BytesWritten, metadataProblems, verified, outcome.UsedClone, durabilityOutcome, warning, flushSeconds);
 	}
 
 	/// Re-creates a symbolic link without resolving it, so the link itself reaches the target volume rather than a copy
@@ -291,7 +291,7 @@ public sealed class FileCopyEngine(
 		string parent = Path.GetDirectoryName(destinationPath) ?? destinationPath;
 		if (!_fileSystem.IsRealDirectory(parent))
 		{
-			throw new SyncError.CopyFailed(relativePath, 20, Strings.Copy_NotRealFolder).ToException();
+			throw new SyncError.CopyFailed(relativePath, FileSystemError.ENOTDIR, Strings.Copy_NotRealFolder).ToException();
 		}
 		string temporary = StagingPath(destinationPath);
 		try
@@ -371,7 +371,7 @@ public sealed class FileCopyEngine(
 	internal static string SystemDetail(Exception error)
 	{
 		int code = FileSystemError.ErrnoOf(error);
-		bool anonymous = code == 0 || code == 125;
+		bool anonymous = code == 0 || code == FileSystemError.ECANCELED;
 		return (anonymous ? error.Message : SyncError.SystemMessage(code)).Trim();
 	}
 
