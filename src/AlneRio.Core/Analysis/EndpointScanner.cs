@@ -52,7 +52,7 @@ public sealed record ScanResult
 }
 
 /// <summary>
-/// Walks one endpoint (spec §7): every item below the root, without following links or crossing mount points,
+/// Walks one endpoint: every item below the root, without following links or crossing mount points,
 /// leaving out what the <see cref="ExclusionEngine"/> excludes and, silently, partial copy files.
 /// </summary>
 public sealed class SyncScanner(FileSystem.IFileSystem fileSystem, ExclusionEngine exclusions)

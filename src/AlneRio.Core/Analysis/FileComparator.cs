@@ -3,7 +3,7 @@ using AlneRio.Core.Domain;
 namespace AlneRio.Core.Analysis;
 
 /// <summary>
-/// Decides whether a destination item already holds what the source has (spec §9): kind, link target, size and
+/// Decides whether a destination item already holds what the source has: kind, link target, size and
 /// modification time, with a tolerance where either volume keeps coarse times or a cloud folder is involved.
 /// </summary>
 public sealed record FileComparator(
