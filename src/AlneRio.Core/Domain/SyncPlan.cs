@@ -80,9 +80,9 @@ public sealed record SyncPlan
     {
         get
         {
-            object actionTextKey = Summary.ExecutableActionCount;
-            object unchangedTextKey = Summary.FilesUnchanged;
-            object excludedTextKey = Summary.ItemsExcluded;
+            var actionCount = Summary.ExecutableActionCount;
+            var unchangedCount = Summary.FilesUnchanged;
+            var excludedCount = Summary.ItemsExcluded;
             bool hasAction = Summary.ExecutableActionCount > 0;
             bool hasUnchanged = Summary.FilesUnchanged > 0;
             bool hasExcluded = Summary.ItemsExcluded > 0;
@@ -90,13 +90,13 @@ public sealed record SyncPlan
             return (hasAction, hasUnchanged, hasExcluded) switch
             {
                 (false, false, false) => Strings.Preview_Details,
-                (false, true, false) => string.Format(Strings.Preview_NothingUnchanged, unchangedTextKey),
-                (false, false, true) => string.Format(Strings.Preview_NothingExcluded, excludedTextKey),
-                (false, true, true) => string.Format(Strings.Preview_NothingUnchangedExcluded, unchangedTextKey, excludedTextKey),
-                (true, false, false) => string.Format(Strings.Preview_Changes, actionTextKey),
-                (true, true, false) => string.Format(Strings.Preview_ChangesUnchanged, actionTextKey, unchangedTextKey),
-                (true, false, true) => string.Format(Strings.Preview_ChangesExcluded, actionTextKey, excludedTextKey),
-                (true, true, true) => string.Format(Strings.Preview_ChangesUnchangedExcluded, actionTextKey, unchangedTextKey, excludedTextKey),
+                (false, true, false) => string.Format(Strings.Preview_NothingUnchanged, unchangedCount),
+                (false, false, true) => string.Format(Strings.Preview_NothingExcluded, excludedCount),
+                (false, true, true) => string.Format(Strings.Preview_NothingUnchangedExcluded, unchangedCount, excludedCount),
+                (true, false, false) => string.Format(Strings.Preview_Changes, actionCount),
+                (true, true, false) => string.Format(Strings.Preview_ChangesUnchanged, actionCount, unchangedCount),
+                (true, false, true) => string.Format(Strings.Preview_ChangesExcluded, actionCount, excludedCount),
+                (true, true, true) => string.Format(Strings.Preview_ChangesUnchangedExcluded, actionCount, unchangedCount, excludedCount),
             };
         }
     }
