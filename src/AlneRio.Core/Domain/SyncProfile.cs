@@ -91,8 +91,7 @@ public sealed class SyncProfile
 
             foreach (var rule in ExclusionRules.Where(rule => !rule.IsValid))
             {
-                object kind = RuleKindText.DisplayName(rule.Kind);
-                problems.Add(string.Format(Strings.Profile_RuleHasNoValue, kind));
+                problems.Add(string.Format(Strings.Profile_RuleHasNoValue, RuleKindText.DisplayName(rule.Kind)));
             }
 
             return problems;
