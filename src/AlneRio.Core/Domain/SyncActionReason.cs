@@ -155,7 +155,7 @@ public abstract record SyncActionReason
     }
 
     /// <summary>
-    /// A source hidden item was intentionally ignored by v1 policy.
+    /// A source hidden item was intentionally ignored by policy.
     /// </summary>
     public sealed record HiddenFileSkipped : SyncActionReason
     {
