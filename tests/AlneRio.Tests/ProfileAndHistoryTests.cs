@@ -183,7 +183,7 @@ public sealed class ProfileAndHistoryTests : IDisposable
         Assert.Contains(records, r => r.Kind == "action" && r.Payload.GetProperty("path").GetString() == "b.txt");
         Assert.Contains("first", log.ReadSummary(three.Id));
         Assert.Equal(BuildInfo.Current.Version, records[0].Payload.GetProperty("build.version").GetString());
-        Assert.Equal(log.LogFilePath(three.Id), three.LogFileName);
+        Assert.Equal(log.LogFilePath(three.Id), three.LogFilePath);
     }
 
     [Fact]
@@ -211,7 +211,7 @@ public sealed class ProfileAndHistoryTests : IDisposable
 
         var result = await RunOnce(log, Folders("unlogged"));
 
-        Assert.Equal((SyncRunOutcome.Success, null), (result.Outcome, result.LogFileName));
+        Assert.Equal((SyncRunOutcome.Success, null), (result.Outcome, result.LogFilePath));
         Assert.IsType<SyncError.RunLogFailure>(log.LastFailure);
         Assert.Empty(log.ListRuns());
     }

@@ -62,7 +62,7 @@ public sealed record SyncRunResult
     public IReadOnlyList<SyncWarning> Warnings { get; init; } = Array.Empty<SyncWarning>();
 
     /// <summary>Path of the consolidated run log, when one was written.</summary>
-    public string? LogFileName { get; init; }
+    public string? LogFilePath { get; init; }
 
     public int TotalFilesTransferred => FilesCopied + FilesUpdated;
 

@@ -123,7 +123,7 @@ public sealed class SyncExecutor(
         };
 
         return runLog is not null && runLog.Write(result, plan, profile, run.ActionResults)
-            ? result with { LogFileName = runLog.LogFilePath(runId) }
+            ? result with { LogFilePath = runLog.LogFilePath(runId) }
             : result;
     }
 

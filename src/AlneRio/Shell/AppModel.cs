@@ -86,7 +86,7 @@ public sealed class AppModel(Action<Action> post, bool embedded, JsonProfileStor
         {
             Raise(Strings.Profiles_SaveErrorTitle, e.Error.Message);
         }
-        return new ScheduledRunOutcome.Finished(result.Outcome, result.Headline, result.LogFileName);
+        return new ScheduledRunOutcome.Finished(result.Outcome, result.Headline, result.LogFilePath);
     }
 
     private void Raise(string title, string message) => post(() => ErrorRaised?.Invoke(title, message));
