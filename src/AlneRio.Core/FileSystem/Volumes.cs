@@ -245,15 +245,15 @@ public static class Mounts
                 return false;
             }
 
-            var whole = Resolve(sysentry);
-            if (whole.Contains("/usb", StringComparison.Ordinal) || whole.Contains("/firewire", StringComparison.Ordinal) ||
-                whole.Contains("/mmc", StringComparison.Ordinal) || whole.Contains("/memstick", StringComparison.Ordinal))
+            var sysfsDevice = Resolve(sysentry);
+            if (sysfsDevice.Contains("/usb", StringComparison.Ordinal) || sysfsDevice.Contains("/firewire", StringComparison.Ordinal) ||
+                sysfsDevice.Contains("/mmc", StringComparison.Ordinal) || sysfsDevice.Contains("/memstick", StringComparison.Ordinal))
             {
                 return true;
             }
 
             // The removable flag, on the device itself or on the whole disk holding the partition.
-            foreach (var flag in new[] { Path.Join(whole, "removable"), Path.Join(Path.GetDirectoryName(whole) ?? whole, "removable") })
+            foreach (var flag in new[] { Path.Join(sysfsDevice, "removable"), Path.Join(Path.GetDirectoryName(sysfsDevice) ?? sysfsDevice, "removable") })
             {
                 if (File.Exists(flag) && File.ReadAllText(flag).Trim() == "1")
                 {
