@@ -2,7 +2,7 @@ using AlneRio.Core.Domain;
 
 namespace AlneRio.Core.FileSystem;
 
-/// <summary>The live path a stored one corresponds to, and whether it was re-derived (REQ-SBX-004).</summary>
+/// <summary>The live path a stored one corresponds to, and whether it was re-derived.</summary>
 /// <param name="Path">The contracted path to use — the stored one when nothing could be located.</param>
 /// <param name="WasRefreshed">True when the volume's mount root had moved and the path was re-derived.</param>
 public sealed record LocatedFolder(string Path, bool WasRefreshed);
@@ -10,7 +10,7 @@ public sealed record LocatedFolder(string Path, bool WasRefreshed);
 /// <summary>
 /// Finds where the volume a saved folder lives on is mounted <em>now</em>, when its mount point has moved, by
 /// looking the recorded volume up in the list of mounted volumes and re-deriving the path below its new mount
-/// point — REQ-SBX-004.
+/// point.
 /// </summary>
 /// <remarks>
 /// <para>
@@ -22,8 +22,8 @@ public sealed record LocatedFolder(string Path, bool WasRefreshed);
 /// survived the mount-point move, and every candidate is checked to be a directory on the recorded volume.
 /// </para>
 /// <para>
-/// <b>A folder that cannot be located reports the stored path, unchanged, never a different path</b>
-/// (REQ-SBX-003, REQ-SBX-004). That covers a stored path that is not below the recorded mount point, a volume
+/// <b>A folder that cannot be located reports the stored path, unchanged, never a different path.</b>
+/// That covers a stored path that is not below the recorded mount point, a volume
 /// that is not mounted at all, and a mounted volume whose identity differs.
 /// </para>
 /// </remarks>
@@ -68,7 +68,7 @@ public sealed class FolderLocator
         if (IsOnVolume(storedPath, recordedUuid))
             return new(storedPath, WasRefreshed: false);
 
-        // Locate the volume by its recorded uuid and re-derive the path below its current mount points (REQ-SBX-004).
+        // Locate the volume by its recorded uuid and re-derive the path below its current mount points.
         var relative = RelativeToOldRoot(storedPath, recorded.MountPointPath);
         if (relative is null)
             return new(storedPath, WasRefreshed: false);
