@@ -3,7 +3,7 @@ using AlneRio.Core.Resources;
 namespace AlneRio.Core.Domain;
 
 /// <summary>
-/// Teksty interfejsu dopasowujące rolę endpointa bez zmieniania publicznego identyfikatora .NET.
+/// Interface text naming an endpoint's role, without changing the role's public .NET identifier.
 /// </summary>
 public static class EndpointRoleText
 {

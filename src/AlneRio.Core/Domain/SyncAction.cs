@@ -19,14 +19,14 @@ public sealed record SyncAction
     public FileSystemEntry? DestinationEntry { get; init; }
 
     /// <summary>
-    /// Bajty potrzebne do wykonania akcji: pełna wielkość pliku dla kopiowania, samo wnętrze ADS dla
-    /// zapisu/usuwania alternate data stream albo <c>0</c>, gdy akcja nie wymaga dużego transferu.
+    /// Bytes the action needs to move: the whole file's size for a copy, or <c>0</c> when the action
+    /// needs no large transfer.
     /// </summary>
     public long ExpectedBytes { get; init; }
 
     /// <summary>
-    /// Rozmiar do pokazania użytkownikowi. Dla usuwania/nadpisania używa bieżącego rozmiaru docelowego,
-    /// nie oczekiwanego rozmiaru źródła.
+    /// The size to show the user. For an archive or overwrite it uses the destination's current size,
+    /// not the source's expected size.
     /// </summary>
     public long DisplaySize => ExpectedBytes > 0
         ? ExpectedBytes

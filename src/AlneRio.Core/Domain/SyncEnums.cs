@@ -59,7 +59,7 @@ public enum UnsupportedReason
     UnknownType,
 }
 
-/// <summary>How hard a run works to get each copied file onto stable storage (REQ-SBX-034/035).</summary>
+/// <summary>How hard a run works to get each copied file onto stable storage.</summary>
 public enum DurabilityMode
 {
     /// <summary>No flush.</summary>

@@ -4,7 +4,7 @@ namespace AlneRio.Core.Domain;
 
 /// <summary>
 /// What identifies the volume a folder lives on, recorded when the folder is chosen, so a disk swapped in
-/// under the same name is refused or flagged rather than written to (REQ-SBX-004/015/016).
+/// under the same name is refused or flagged rather than written to.
 /// </summary>
 public sealed record VolumeIdentity
 {
