@@ -450,7 +450,7 @@ internal static unsafe partial class Posix
                 if (read >= 0)
                     break;
             }
-            while ((error = LastError()) == 0x4 /* EINTR */);
+            while ((error = LastError()) == FileSystemError.EINTR);
         }
         error = read < 0 ? LastError() : 0;
         return read;
@@ -467,7 +467,7 @@ internal static unsafe partial class Posix
                 if (written >= 0)
                     break;
             }
-            while ((error = LastError()) == 0x4 /* EINTR */);
+            while ((error = LastError()) == FileSystemError.EINTR);
         }
         error = written < 0 ? LastError() : 0;
         return written;
@@ -494,7 +494,7 @@ internal static unsafe partial class Posix
     {
         if (!IsLinux)
         {
-            error = 38 /* ENOSYS */;
+            error = ENOSYS;
             return -1;
         }
 
@@ -510,7 +510,7 @@ internal static unsafe partial class Posix
     {
         if (!IsLinux)
         {
-            error = 95 /* EOPNOTSUPP */;
+            error = EOPNOTSUPP;
             return false;
         }
 
@@ -526,7 +526,7 @@ internal static unsafe partial class Posix
         {
             result = fsync(Fd(handle));
         }
-        while (result != 0 && LastError() == 0x4 /* EINTR */);
+        while (result != 0 && LastError() == FileSystemError.EINTR);
         error = result == 0 ? 0 : LastError();
         return result == 0;
     }
