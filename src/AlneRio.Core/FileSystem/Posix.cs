@@ -684,7 +684,7 @@ internal static unsafe partial class Posix
 
     public static byte[]? GetAttribute(string path, string name, out int error)
     {
-        long size = IsLinux ? lgetxattr(path, name, null, 0) : getxattr_darwin(path, name, null, (nuint)0, 0u, 1);
+        long size = IsLinux ? lgetxattr(path, name, null, 0) : getxattr_darwin(path, name, null, 0, 0u, 1);
         if (size < 0)
         {
             error = LastError();
