@@ -40,7 +40,7 @@ public sealed class PosixFileFlusher : IFileFlusher
         {
             throw new DurabilityError.PartialFileOpenFailed(
                 name,
-                stat.IsDirectory ? 21 : 40).ToException();
+                stat.IsDirectory ? Posix.EISDIR : Posix.ELOOP).ToException();
         }
         if (stat.Size != expectedSize)
         {
@@ -89,9 +89,9 @@ public sealed class PosixFileFlusher : IFileFlusher
         }
 
         var unsupported = error is Posix.EINVAL
-            or 30
-            or 38
-            or 95;
+            or FileSystemError.EROFS
+            or Posix.ENOSYS
+            or Posix.EOPNOTSUPP;
         if (unsupported)
         {
             return new FlushResult(true, latency);
