@@ -45,9 +45,9 @@ public sealed class RealFileSystem : IFileSystem {
 					entries.Add(UnusableName(relativePath, name));
 					continue;
 				}
-				if(!Posix.TryStat(directoryFd, name, followLinks: false, out var stat, out var statError2)) {
-					if(statError2 != Posix.ENOENT)
-						throw FileSystemError.Create(statError2, "statx", Path.Join(directoryPath, name));
+				if(!Posix.TryStat(directoryFd, name, followLinks: false, out var stat, out var childStatError)) {
+					if(childStatError != Posix.ENOENT)
+						throw FileSystemError.Create(childStatError, "statx", Path.Join(directoryPath, name));
 					continue; // raced away
 				}
 				var entry = MakeEntry(in stat, childPath, name, Path.Join(directoryPath, name), markMountPoints: true);
@@ -364,12 +364,12 @@ public sealed class RealFileSystem : IFileSystem {
 			string? sourcePath) {
 		var unsupported = new List<string>();
 		bool symlink = entry.Kind == EntryKind.SymbolicLink;
-		bool acl = KeepsUnixPermissions(path);
-		if(SyncModeText.IncludesExtendedMetadata(policy) && acl
+		bool keepsPermissions = KeepsUnixPermissions(path);
+		if(SyncModeText.IncludesExtendedMetadata(policy) && keepsPermissions
 				&& Posix.TryStat(path, false, out var current, out int error)
 				&& (current.Uid != entry.OwnerId || current.Gid != entry.GroupId)
 				&& !Posix.SetOwner(path, entry.OwnerId, entry.GroupId, out error)) unsupported.Add("owner");
-		if(!symlink && acl && !Posix.SetMode(path, entry.Permissions, out error)) unsupported.Add("permissions");
+		if(!symlink && keepsPermissions && !Posix.SetMode(path, entry.Permissions, out error)) unsupported.Add("permissions");
 		if(SyncModeText.IncludesExtendedMetadata(policy) && !symlink && sourcePath != null
 				&& !CopyExtendedAttributes(sourcePath, path)) unsupported.Add("xattrs");
 		var (accessSeconds, accessNanos) = (entry.AccessTime ?? entry.ModificationTime).ToUnix();
