@@ -450,7 +450,7 @@ public sealed class RealFileSystem : IFileSystem {
 			throw FileSystemError.Create(code != 0 ? code : Posix.EIO, "statvfs", path);
 		}
 		string? uuid = null; string? name = null; bool removable = false;
-		if(mount is {IsBlockDevice: true} _) {
+		if(mount is {IsBlockDevice: true}) {
 			uuid = Mounts.UuidOf(mount.Source); name = Mounts.LabelOf(mount.Source);
 			removable = Mounts.IsRemovableDevice(mount.Source);
 		}
@@ -478,8 +478,7 @@ public sealed class RealFileSystem : IFileSystem {
 	}
 
 	public CloudFolderInfo CloudFolder(string path) {
-		int error;
-		string resolved = Posix.RealPath(path, out error) ?? path;
+		string resolved = Posix.RealPath(path, out _) ?? path;
 		return CloudFolderDetection.Detect(resolved);
 	}
 
