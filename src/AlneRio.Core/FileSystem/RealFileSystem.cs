@@ -45,9 +45,9 @@ public sealed class RealFileSystem : IFileSystem {
 					entries.Add(UnusableName(relativePath, name));
 					continue;
 				}
-				if(!Posix.TryStat(directoryFd, name, followLinks: false, out var stat, out var statError2)) {
-					if(statError2 != Posix.ENOENT)
-						throw FileSystemError.Create(statError2, "statx", Path.Join(directoryPath, name));
+				if(!Posix.TryStat(directoryFd, name, followLinks: false, out var stat, out var childStatError)) {
+					if(childStatError != Posix.ENOENT)
+						throw FileSystemError.Create(childStatError, "statx", Path.Join(directoryPath, name));
 					continue; // raced away
 				}
 				var entry = MakeEntry(in stat, childPath, name, Path.Join(directoryPath, name), markMountPoints: true);
@@ -364,12 +364,12 @@ public sealed class RealFileSystem : IFileSystem {
 			string? sourcePath) {
 		var unsupported = new List<string>();
 		bool symlink = entry.Kind == EntryKind.SymbolicLink;
-		bool acl = KeepsUnixPermissions(path);
-		if(SyncModeText.IncludesExtendedMetadata(policy) && acl
+		bool keepsPermissions = KeepsUnixPermissions(path);
+		if(SyncModeText.IncludesExtendedMetadata(policy) && keepsPermissions
 				&& Posix.TryStat(path, false, out var current, out int error)
 				&& (current.Uid != entry.OwnerId || current.Gid != entry.GroupId)
 				&& !Posix.SetOwner(path, entry.OwnerId, entry.GroupId, out error)) unsupported.Add("owner");
-		if(!symlink && acl && !Posix.SetMode(path, entry.Permissions, out error)) unsupported.Add("permissions");
+		if(!symlink && keepsPermissions && !Posix.SetMode(path, entry.Permissions, out error)) unsupported.Add("permissions");
 		if(SyncModeText.IncludesExtendedMetadata(policy) && !symlink && sourcePath != null
 				&& !CopyExtendedAttributes(sourcePath, path)) unsupported.Add("xattrs");
 		var (accessSeconds, accessNanos) = (entry.AccessTime ?? entry.ModificationTime).ToUnix();
@@ -450,7 +450,7 @@ public sealed class RealFileSystem : IFileSystem {
 			throw FileSystemError.Create(code != 0 ? code : Posix.EIO, "statvfs", path);
 		}
 		string? uuid = null; string? name = null; bool removable = false;
-		if(mount is {IsBlockDevice: true} _) {
+		if(mount is {IsBlockDevice: true}) {
 			uuid = Mounts.UuidOf(mount.Source); name = Mounts.LabelOf(mount.Source);
 			removable = Mounts.IsRemovableDevice(mount.Source);
 		}
@@ -478,8 +478,7 @@ public sealed class RealFileSystem : IFileSystem {
 	}
 
 	public CloudFolderInfo CloudFolder(string path) {
-		int error;
-		string resolved = Posix.RealPath(path, out error) ?? path;
+		string resolved = Posix.RealPath(path, out _) ?? path;
 		return CloudFolderDetection.Detect(resolved);
 	}
 
