@@ -94,7 +94,7 @@ public sealed class AppModel(Action<Action> post, bool embedded, JsonProfileStor
     /// <summary>How a run ended; its text is what the unattended run prints.</summary>
     public abstract record ScheduledRunOutcome
     {
-        public sealed record Finished(SyncRunOutcome Outcome, string Headline, string? LogFileName) : ScheduledRunOutcome
+        public sealed record Finished(SyncRunOutcome Outcome, string Headline, string? LogFilePath) : ScheduledRunOutcome
         {
             public override string ToString() => string.Format(Strings.Run_Finished, Headline);
         }
