@@ -622,7 +622,7 @@ internal static class Ui
     }
 
     /// <summary>
-    /// Mode label pill with an icon. Normal mode takes the attention tint,
+    /// Mode label pill with an icon. Update mode takes the attention tint,
     /// other modes the caution tint.
     /// </summary>
     public static Border ModeBadge(Core.Domain.SyncMode mode)
@@ -644,7 +644,7 @@ internal static class Ui
         };
         Foundation.Palette.Brush(badge, Border.BackgroundProperty,
             mode == Core.Domain.SyncMode.Update ? "SystemFillColorAttentionBackgroundBrush" : "SystemFillColorCautionBackgroundBrush");
-        // Normal mode also gets a hairline border.
+        // Update mode also gets a hairline border.
         if (mode == Core.Domain.SyncMode.Update)
         {
             badge.BorderThickness = new Thickness(1);
