@@ -190,14 +190,14 @@ public static class FileSystemError
     /// <summary>Whether an operating-system error number means the volume is full.</summary>
     public static bool IndicatesDiskFull(int errno) => errno is ENOSPC or EDQUOT;
 
-    /// <summary>Whether an exception means a privileged operation was refused for lack of the privilege rather than for a bad argument (REQ-SBX-030).</summary>
+    /// <summary>Whether an exception means a privileged operation was refused for lack of the privilege rather than for a bad argument.</summary>
     public static bool IsPrivilegeNotHeld(Exception error)
     {
         var errno = ErrnoOf(error);
         return errno is EPERM or EOPNOTSUPP;
     }
 
-    /// <summary>Whether an exception means a write collided with something already present at the destination (REQ-SBX-030).</summary>
+    /// <summary>Whether an exception means a write collided with something already present at the destination.</summary>
     public static bool IsAlreadyExists(Exception error)
     {
         var errno = ErrnoOf(error);
@@ -211,8 +211,8 @@ public static class FileSystemError
     /// placeholder like <c>errno 0</c>.
     /// </para>
     /// <para>
-    /// The runtime expects a raw value but receives one in the numbering application code uses everywhere else
-    /// (REQ-SBX-016), so the number is converted back first.
+    /// The runtime expects a raw value but receives one in the numbering application code uses everywhere else,
+    /// so the number is converted back first.
     /// </para>
     /// </remarks>
     public static string SystemMessage(int errno) =>

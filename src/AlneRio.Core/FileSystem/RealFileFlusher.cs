@@ -2,7 +2,7 @@ using AlneRio.Core.Domain;
 
 namespace AlneRio.Core.FileSystem;
 
-/// <summary>The outcome of trying to make something durable on disk (REQ-SBX-034, REQ-SBX-035).</summary>
+/// <summary>The outcome of trying to make something durable on disk.</summary>
 /// <param name="Unsupported">The filesystem could not do it: recorded for operator attention, never asserted as safe.</param>
 /// <param name="Seconds">How long the call took.</param>
 public sealed record FlushResult(bool Unsupported, double Seconds);
@@ -18,7 +18,7 @@ public sealed record FlushResult(bool Unsupported, double Seconds);
 /// </para>
 /// <para>
 /// Nothing that calls this may swallow a result: a flush that did nothing is reported as
-/// <see cref="FlushResult.Unsupported"/> so REQ-SBX-035 can warn about it without understating the outcome.
+/// <see cref="FlushResult.Unsupported"/> so the run can warn about it without understating the outcome.
 /// </para>
 /// </remarks>
 public interface IFileFlusher
