@@ -317,7 +317,7 @@ public sealed class SyncCoordinator
 
         // The user's handler is arbitrary: one that throws must lose that one update, not the sync.
         ProgressAggregator progressAggregator =
-            new(_clock, null, 0.15, 0.25);
+            new(_clock, null, ProgressAggregator.DefaultPublishInterval, ProgressAggregator.DefaultSampleInterval);
         progressAggregator.OnSnapshot(snapshot =>
         {
             try
