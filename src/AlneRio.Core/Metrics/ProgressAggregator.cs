@@ -257,8 +257,7 @@ public sealed class ProgressAggregator
 				_currentFileBytesTransferred = nextFile?.Transferred ?? 0;
 			}
 
-			var pendingSample = SampleAndPublish();
-			pending = pendingSample;
+			pending = SampleAndPublish();
 		}
 		Deliver(pending);
 	}
@@ -383,7 +382,7 @@ public sealed class ProgressAggregator
 			var bytesDelta = _bytesTransferred - _bytesAtLastSample;
 			var filesDelta = _filesCompleted - _filesAtLastSample;
 
-			_instantaneousBytesPerSecond = (double)bytesDelta / sampleWindow;
+			_instantaneousBytesPerSecond = bytesDelta / sampleWindow;
 			_etaCalculator.Ingest(_etaState, bytesDelta, filesDelta, sampleWindow, now - startTime);
 
 			_smoothedBytesPerSecond = _etaState.SmoothedBytesPerSecond;
