@@ -93,8 +93,7 @@ public sealed record ETACalculator
         if (state.LastReportedEta is { } previous && previous > 0)
         {
             // Bound the growth over the last value shown.
-            var upperFactor = MaximumGrowthFactor;
-            seconds = Math.Min(seconds, previous * upperFactor);
+            seconds = Math.Min(seconds, previous * MaximumGrowthFactor);
         }
         state.SetReportedEta(seconds);
         return seconds;
