@@ -12,16 +12,16 @@ namespace AlneRio.Core;
 
 /// <summary>
 /// Orchestrates a sync end to end: folder resolution and preflight, scanning, comparison, planning,
-/// the safety gate, and execution (spec §22, §24).
+/// the safety gate, and execution.
 ///
 /// Analysis returns the plan and the safety gate's decision, and leaves showing the
-/// confirmation to the UI (spec §19). Nothing is copied, moved, written, or deleted until
+/// confirmation to the UI. Nothing is copied, moved, written, or deleted until
 /// <see cref="ExecuteAsync"/> is called with a <see cref="Confirmation"/> that satisfies the decision.
 /// </summary>
 public sealed class SyncCoordinator
 {
     /// <summary>
-    /// The reserved name of the archive directory at the destination root (spec §17).
+    /// The reserved name of the archive directory at the destination root.
     /// </summary>
     public const string ArchiveDirectoryName = ".AlneRio-Archive";
 
@@ -43,7 +43,7 @@ public sealed class SyncCoordinator
     private readonly string? _stagingRoot;
 
     /// <summary>
-    /// Resolves a located folder's raw path to the canonical form the rest of analysis uses (spec §16.2).
+    /// Resolves a located folder's raw path to the canonical form the rest of analysis uses.
     /// </summary>
     private readonly FolderLocator _locator;
 
@@ -74,7 +74,7 @@ public sealed class SyncCoordinator
     }
 
     /// <summary>
-    /// The tag a run with this identity stages its in-progress bytes under (spec §8.6, §21.1). It is derived with
+    /// The tag a run with this identity stages its in-progress bytes under. It is derived with
     /// <see cref="PartialFileNaming.RunTag"/>, the same derivation partial-file recovery uses to read it back.
     /// </summary>
     public static string PartialFileTag(Guid runId)
@@ -103,7 +103,7 @@ public sealed class SyncCoordinator
     );
 
     /// <summary>
-    /// Analyzes a profile: resolves its source and destination, scans both, compares (spec §7, §9) and plans the work (spec §12, §24 step 1–6). Never acts on the destination.
+    /// Analyzes a profile: resolves its source and destination, scans both, compares and plans the work. Never acts on the destination.
     /// </summary>
     public Task<AnalysisOutcome> AnalyzeAsync(
         SyncProfile profile,
@@ -152,7 +152,7 @@ public sealed class SyncCoordinator
             throw new SyncError.FolderNotChosen(EndpointRole.Destination).ToException();
         }
 
-        // Resolve the configured paths to the folders actually in use (spec §16.2), before any preflight
+        // Resolve the configured paths to the folders actually in use, before any preflight
         // or volume work, which need the real path.
         LocatedFolder sourceResolved = _locator.Locate(profile.SourcePath, profile.SourceVolume);
         LocatedFolder destinationResolved = _locator.Locate(profile.DestinationPath, profile.DestinationVolume);
@@ -170,7 +170,7 @@ public sealed class SyncCoordinator
         bool caseSensitiveMatching = endpoints.SourceVolume.Identity.IsCaseSensitive &&
                                      endpoints.DestinationVolume.Identity.IsCaseSensitive;
 
-        // Free space is deliberately left off the preflight: the capacity check (spec §20.2.3) happens in planning,
+        // Free space is deliberately left off the preflight: the capacity check happens in planning,
         // against the space the destination has free.
         onPhase(SyncPhase.ScanningSource);
         ScanResult source = scanner.Scan(
@@ -192,21 +192,21 @@ public sealed class SyncCoordinator
 
         onPhase(SyncPhase.Planning);
 
-        // The cloud classification of each side (spec §8.8): a declared cloud folder, or else a root that holds online-only items.
+        // The cloud classification of each side: a declared cloud folder, or else a root that holds online-only items.
         var sourceCloud = _fileSystem.CloudFolder(endpoints.CanonicalSourcePath)
             ?? CloudFolderFromOnlineOnlyItems(source, endpoints.CanonicalSourcePath);
         var destinationCloud = _fileSystem.CloudFolder(endpoints.CanonicalDestinationPath)
             ?? CloudFolderFromOnlineOnlyItems(destination, endpoints.CanonicalDestinationPath);
 
         // Writing straight onto the cloud folder would wait for its provider to send every byte; when the shared staging root is usable
-        // and on the destination's volume, every copy stages its partial file there first instead (spec §8.8, §8.6).
+        // and on the destination's volume, every copy stages its partial file there first instead.
         string? stagingDirectory = null;
         if (destinationCloud is not null && _stagingRoot is not null && new StagingArea(_stagingRoot, _fileSystem).IsOnVolume(endpoints.DestinationVolume.VolumeKey))
         {
             stagingDirectory = _stagingRoot;
         }
 
-        // Computed once per analysis (spec §24 step 6), so the archive path the review shows is the one the run uses.
+        // Computed once per analysis, so the archive path the review shows is the one the run uses.
         // Only modes that can remove destination items get an archive root.
         string? archiveRoot = null;
         if (SyncModeText.CanRemoveDestinationItems(profile.Mode))
@@ -229,7 +229,7 @@ public sealed class SyncCoordinator
             DestinationFreeBytes = endpoints.DestinationVolume.AvailableBytes,
             DestinationCaseSensitive = caseSensitiveMatching,
             ArchiveRoot = archiveRoot,
-            // The archive lives under the destination root, so it is on the destination volume (spec §14.13, §8.10).
+            // The archive lives under the destination root, so it is on the destination volume.
             ArchiveIsOnDestinationVolume = true,
             PreflightWarnings = endpoints.Warnings,
             OnlineOnlyPolicy = profile.OnlineOnlyFiles,
@@ -240,7 +240,7 @@ public sealed class SyncCoordinator
         };
         SyncPlan plan = planner.MakePlan(plannerInput, cancellationToken);
 
-        // Partial files from earlier interrupted syncs (spec §21.3): noted on the plan as a warning whose category is
+        // Partial files from earlier interrupted syncs: noted on the plan as a warning whose category is
         // SyncWarning.WarningCategory.OrphanedPartialFile.
         IReadOnlyList<PartialFileRecord> leftovers;
         try
@@ -330,7 +330,7 @@ public sealed class SyncCoordinator
             }
         });
 
-        // Before the run stages anything: reclaim what earlier runs left in the staging root (spec §21.1, §21.3).
+        // Before the run stages anything: reclaim what earlier runs left in the staging root.
         if (_stagingRoot is not null)
         {
             new StagingArea(_stagingRoot, _fileSystem).Sweep();
@@ -368,7 +368,7 @@ public sealed class SyncCoordinator
         }
         finally
         {
-            // Best-effort, like the executor's own deletes: an unswept directory is bounded, its bytes never left the volume, and the next launch sweep reclaims it (spec §21.1).
+            // Best-effort, like the executor's own deletes: an unswept directory is bounded, its bytes never left the volume, and the next launch sweep reclaims it.
             if (runStagingDirectory is not null)
             {
                 new StagingArea(Path.GetDirectoryName(runStagingDirectory)!, _fileSystem).RemoveRunDirectory(runStagingDirectory);
@@ -380,7 +380,7 @@ public sealed class SyncCoordinator
     /// The run's subdirectory of the staging root, or null when the subdirectory cannot be created or is not on <paramref name="destinationRoot"/>'s volume.
     /// </summary>
     /// <remarks>
-    /// Every failure is swallowed (spec §8.6): storing in-progress bytes somewhere faster must never be the reason a sync fails.
+    /// Every failure is swallowed: storing in-progress bytes somewhere faster must never be the reason a sync fails.
     /// </remarks>
     private string? PrepareRunStaging(string stagingRoot, string destinationRoot, Guid runId)
     {
