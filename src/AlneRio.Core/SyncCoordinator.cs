@@ -247,7 +247,7 @@ public sealed class SyncCoordinator
         {
             leftovers = new PartialFileRecovery(_fileSystem).Discover(endpoints.CanonicalDestinationPath, cancellationToken: cancellationToken);
         }
-        catch (Exception warning) when (warning is IOException or UnauthorizedAccessException)
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException)
         {
             // A destination that cannot be searched for leftovers reports none.
             leftovers = Array.Empty<PartialFileRecord>();
@@ -391,7 +391,7 @@ public sealed class SyncCoordinator
         {
             runDirectory = area.PrepareRunDirectory(PartialFileTag(runId));
         }
-        catch (Exception warning) when (warning is IOException or UnauthorizedAccessException or ArgumentException or NotSupportedException)
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException or ArgumentException or NotSupportedException)
         {
             return null;
         }
@@ -404,7 +404,7 @@ public sealed class SyncCoordinator
                 return runDirectory;
             }
         }
-        catch (Exception warning) when (warning is IOException or UnauthorizedAccessException or ArgumentException)
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException or ArgumentException)
         {
             // The identity could not be read, which says nothing about whether the directory shares the volume — removed below instead.
         }
